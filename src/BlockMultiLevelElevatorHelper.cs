@@ -1,0 +1,11 @@
+using XMLData.Parsers;
+using UnityEngine.Scripting;
+using UnityEngine;
+
+public class BlockMultiLevelElevatorHelper : MonoBehaviour
+{ 
+    /// <summary>
+    /// Floor number picked on this lift object.
+    /// </summary>
+    public int selectedFloor;
+}

@@ -1192,8 +1192,8 @@ public class BlockElevator : BlockDoor
 
         var theDirectory2 = new DirectoryInfo(path);
         // count is 1 only for the first file listed, and only that floor also drives the inside
-        // arrows. The order is whatever GetFiles returns.
-        foreach (var file in theDirectory2.GetFiles())
+        // arrows. Files are taken in name order, so 1.txt (the ground) comes first on every system.
+        foreach (var file in theDirectory2.GetFiles().OrderBy(f => f.Name, StringComparer.Ordinal))
         {
             count = ++count;
             fileCount = ++fileCount;

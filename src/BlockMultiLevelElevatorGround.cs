@@ -906,6 +906,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
 
                             elevatorController.startPos = _liftTransform.position;
                             elevatorController.endPos = _ebcd.transform.position;
+                            elevatorController.targetPos3i = _blockPos;
 
                             elevatorController.upDownSpeed = ElevatorUpSpeed(this);
                         }
@@ -971,6 +972,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
                         _go = true;
                         elevatorController.startPos = elevatorController.liftPlatform.position;
                         elevatorController.endPos = _ebcd.transform.position;
+                        elevatorController.targetPos3i = _blockPos;
                         elevatorController.upDownSpeed = ElevatorUpSpeed(this);
                     }
                     else

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,6 +35,17 @@ public class Play : IDisposable
         Assert.DoesNotContain("Exception", output);
         return output;
     }
+
+    public BlockValue Block(int x, int y, int z) { return host.world.GetBlock(new Vector3i(x, y, z)); }
+
+    /// <summary>A part of the block's model, by path or by name.</summary>
+    public UnityEngine.Transform Part(int x, int y, int z, string part)
+    {
+        UnityEngine.Transform root = host.world.GetBlockEntity(new Vector3i(x, y, z)).transform;
+        return root.Find(part) ?? root.GetComponentsInChildren<UnityEngine.Transform>(true).First(t => t.name == part);
+    }
+
+    public T Component<T>(int x, int y, int z, string part) { return Part(x, y, z, part).gameObject.GetComponent<T>(); }
 
     public string Record(string relativePath)
     {

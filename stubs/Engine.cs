@@ -306,7 +306,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None, R, Keypad0, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadMinus, KeypadPlus, KeypadEnter, Mouse0, Mouse1, Mouse2
+        KeypadMinus, KeypadPlus, KeypadEnter, Mouse0, Mouse1
     }
 
     /// <summary>Key and mouse-button states that the host sets for a frame.</summary>
@@ -317,7 +317,6 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
-        public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
         public static bool GetKeyUp(KeyCode key) { return up.Contains(key); }
         public static bool GetMouseButtonDown(int button) { return down.Contains(KeyCode.Mouse0 + button); }
 

@@ -380,7 +380,6 @@ public class World : WorldBase
     }
 
     public BlockEntityData GetBlockEntity(Vector3i pos) { return clusters[0].GetBlockEntity(pos); }
-    public IEnumerable<Vector3i> PlacedBlocks { get { return placed; } }
 
     public bool TryGetParent(Vector3i pos, out Vector3i parent) { return parents.TryGetValue(pos, out parent); }
 
@@ -512,7 +511,6 @@ public static class StringParsers
 
 public class Entity : MonoBehaviour
 {
-    public int entityId;
     public Entity AttachedToEntity { get; set; }
 }
 

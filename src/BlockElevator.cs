@@ -111,6 +111,9 @@ public class BlockElevator : BlockDoor
     public override void ForceAnimationState(BlockValue _blockValue, BlockEntityData _ebcd)
     {
         roof_ebcd = _ebcd;
+        // The position is taken from this block's own entity, since blockPos is shared by every
+        // elevator block of this type.
+        this.blockPos = Vector3i.FromVector3Rounded(_ebcd.transform.position);
 
         // Roof state is settled first, before the controller exists, because it depends only on
         // the block four above.
@@ -486,7 +489,7 @@ public class BlockElevator : BlockDoor
     }
 
     /// <summary>
-    /// Adds a floor record. The floor number is the count of files in the column folder plus one,
+    /// Adds a floor record. The floor number is the lowest one without a file in the column folder,
     /// so a folder with 1.txt and 2.txt gets 3.txt. The file holds the block position on its first
     /// line.
     /// </summary>
@@ -504,8 +507,8 @@ public class BlockElevator : BlockDoor
             Directory.CreateDirectory(path);
             DebugMsg("Floor Directory Created");
         }
-        int numberOfFiles = Directory.GetFiles(path).Length;
-        int floor = numberOfFiles + 1;
+        int floor = 1;
+        while (File.Exists(path + floor + ".txt")) floor++;
         path = path + floor + ".txt";
         // Creates then closes the file so the StreamWriter below can open it.
         File.Create(path).Dispose();
@@ -876,8 +879,8 @@ public class BlockElevator : BlockDoor
         string path = GameUtils.GetSaveGameDir() + "/Elevators/" +
                 gridZ + " " + gridX + "/";
         string fileToBeDeleted = path + floorToRemove + ".txt";
-        // floorToRemove comes from GetFloorFromHash. The other floors keep their numbers, so later
-        // counts in CreateFloor depend on how many files are left.
+        // floorToRemove comes from GetFloorFromHash. The other floors keep their numbers, and
+        // CreateFloor gives the next floor the lowest number left free.
         File.Delete(fileToBeDeleted);
 
         int elFileAmount = Directory.GetFiles(path).Length;
@@ -1399,7 +1402,8 @@ public class BlockElevator : BlockDoor
             else
                 test = "ElevatorFloor/ShaftRoof";
 
-            roofObject = roof_ebcd.transform.Find(test).gameObject;
+            Transform roofTransform = roof_ebcd.transform.Find(test);
+            roofObject = roofTransform != null ? roofTransform.gameObject : null;
             if (roofObject == null)
             {
                 DebugMsg("roofObject is null");

@@ -379,7 +379,7 @@ public class BlockElevatorFloor : BlockDoor {
     }
 
     /// <summary>
-    /// Records a new floor: appends the next numbered file under Elevators/"z x"/ holding the block
+    /// Records a new floor: writes the lowest free numbered file under Elevators/"z x"/ holding the block
     /// position, then writes the CleanUp and CallFloorNumber records keyed by the position hash.
     /// Example: with 1.txt and 2.txt already present, the new floor becomes 3.txt.
     /// </summary>
@@ -395,11 +395,10 @@ public class BlockElevatorFloor : BlockDoor {
             DebugMsg("Floor Directory Created");
         }
             
-        // The floor number is the count of files plus one, so numbering only stays gapless if
-        // removals never leave holes below the top floor; removing a middle floor and then placing
-        // another can reuse a number that is still present.
-        int floorCount = Directory.GetFiles(floorPath).Length;
-        int newFloorNumber = floorCount+1;
+        // The floor number is the lowest one without a file, so a hole that a removal leaves is
+        // filled and no number still in use is written over.
+        int newFloorNumber = 1;
+        while (File.Exists(floorPath+newFloorNumber+ ".txt")) newFloorNumber++;
         floorPath = floorPath+newFloorNumber+ ".txt";
         // Creating and disposing first leaves an empty file in place, which the StreamWriter then
         // overwrites.
@@ -596,8 +595,8 @@ public class BlockElevatorFloor : BlockDoor {
                 path3 += otherFile.Name;
                 DebugMsg("Full path to file is " + path3);
                 if (!File.Exists(path3)) {
-                    DebugMsg("Floor file not found, exiting cleanup early");
-                    return;
+                    DebugMsg("Floor file not found, skipping it");
+                    continue;
                 }
                 tempblockPos = BlockElevator.GetLine(path3, 1);
                 Vector3i tempVector3i = Vector3i.Parse(tempblockPos);
@@ -1237,7 +1236,8 @@ public class BlockElevatorFloor : BlockDoor {
             else {
                 roofOBJString = "ElevatorFloor/ShaftRoof";
             }
-            roofObject = roof_ebcd.transform.Find(roofOBJString).gameObject;
+            Transform roofTransform = roof_ebcd.transform.Find(roofOBJString);
+            roofObject = roofTransform != null ? roofTransform.gameObject : null;
             if (roofObject == null) {
                 DebugMsg("roofObject is null");
                 return;

@@ -28,7 +28,6 @@ public class BlockElevatorShaft : Block
   private void DisplayToolTipText(string str)
   {
     EntityPlayerLocal entityPlayerLocal = GameManager.Instance.World.GetLocalPlayer();
-    DateTime dteNextToolTipDisplayTime = new DateTime();
     if (DateTime.Now > dteNextToolTipDisplayTime)
     {
       GameManager.ShowTooltip(entityPlayerLocal, str);
@@ -231,9 +230,9 @@ public class BlockElevatorShaft : Block
         }
         else
           roofObjectString = "ElevatorFloor/ShaftRoof";
-        // Find returns null for a missing path, so the .gameObject access throws before the null
-        // check below can run.
-        roofObject = roof_ebcd.transform.Find(roofObjectString).gameObject;
+        // Find returns null for a missing path, which leaves roofObject null for the check below.
+        Transform roofTransform = roof_ebcd.transform.Find(roofObjectString);
+        roofObject = roofTransform != null ? roofTransform.gameObject : null;
         if (roofObject == null)
         {
           DebugMsg("roofObject is null");

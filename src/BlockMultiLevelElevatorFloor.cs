@@ -302,8 +302,9 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
 
     public override void OnBlockRemoved(WorldBase world, Chunk _chunk, Vector3i _blockPos, BlockValue _blockValue)
     {
-        // Uses the cached ground position, which may belong to a different shaft if another was
-        // linked more recently.
+        // Links to this column's ground first, since the cached ground position may belong to a
+        // different shaft that was linked more recently.
+        LinkToGround(world, _blockPos.x + "_" + _blockPos.z + "_Ground");
         BlockEntityData _ebcd = world.ChunkClusters[_chunk.ClrIdx].GetBlockEntity(groundBlockPos);
 
         if (_ebcd == null || !_ebcd.bHasTransform)
@@ -350,23 +351,26 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
                 }
 
                 bool updateMeta = false;
+                // This shaft's own controller, not the ground block's elevatorController field, which
+                // holds whichever lift of that type was used last.
+                MultiLevelElevatorController elevatorController = _ebcd.transform.GetComponentInChildren<MultiLevelElevatorController>();
                 if (groundFloorBlock != null)
                 {
-                    if (groundFloorBlock.elevatorController != null)
+                    if (elevatorController != null)
                     {
                         // If the lift was heading for the floor being removed, movement stops and
                         // the floor it left loses its "at this floor" bit (value 2) so no floor
                         // claims the lift.
-                        if (groundFloorBlock.elevatorController.moveElevator && groundFloorBlock.elevatorController.targetPos3i == _blockPos)
+                        if (elevatorController.moveElevator && elevatorController.targetPos3i == _blockPos)
                         {
-                            groundFloorBlock.elevatorController.moveElevator = false;
+                            elevatorController.moveElevator = false;
 
-                            BlockValue activeagingFloorValue = world.GetBlock(groundFloorBlock.elevatorController.startPos3i);
+                            BlockValue activeagingFloorValue = world.GetBlock(elevatorController.startPos3i);
                             if (!activeagingFloorValue.ischild)
                             {
                                 updateMeta = true;
                                 activeagingFloorValue.meta = (byte)(activeagingFloorValue.meta & ~2);
-                                world.SetBlockRPC(groundFloorBlock.elevatorController.startPos3i, activeagingFloorValue);
+                                world.SetBlockRPC(elevatorController.startPos3i, activeagingFloorValue);
                             }
                         }
                     }

@@ -820,7 +820,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
                 }
             }
 
-            elevatorController = _liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>();
+            elevatorController = _liftBaseTransform != null ? _liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>() : null;
 
         }
         else
@@ -1139,10 +1139,15 @@ public class BlockMultiLevelElevatorGround : BlockPowered
     {
         if (!_blockValue.ischild)
         {
-            if (elevatorController != null)
+            // This block's own controller, not the elevatorController field, which holds whichever
+            // elevator of this type was used last.
+            BlockEntityData _ebcd = _world.ChunkClusters[_clrIdx].GetBlockEntity(_blockPos);
+            Transform _liftBaseTransform = _ebcd != null && _ebcd.bHasTransform ? FindTransformNamed(_ebcd, PlatformBaseTransform(this)) : null;
+            MultiLevelElevatorController _elevatorController = _liftBaseTransform != null ? _liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>() : null;
+            if (_elevatorController != null)
             {
-                elevatorController.enabled = false;
-                UnityEngine.Object.Destroy(elevatorController);
+                _elevatorController.enabled = false;
+                UnityEngine.Object.Destroy(_elevatorController);
             }
             DestroyHelperScript(_blockPos);
         }
@@ -1225,7 +1230,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             Transform _liftBaseTransform = FindTransformNamed(_ebcd, PlatformBaseTransform(this));
             if (_liftBaseTransform != null && _liftBaseTransform != null)
             {
-                if (elevatorController == null && !(bool)_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
+                if (!(bool)_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
                 {
                     _liftBaseTransform.gameObject.AddComponent<MultiLevelElevatorController>();
                     // Only when the controller is first created does the car get snapped down to a
@@ -1234,7 +1239,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
                     CheckForceBellow(_blockPos);
                 }                
             }
-            elevatorController = _liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>();
+            elevatorController = _liftBaseTransform != null ? _liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>() : null;
         }
         else
         {
@@ -1761,7 +1766,7 @@ private void CheckForceBellow(Vector3i _blockPos)
                 }
             }
 
-            elevatorController = _liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>();
+            elevatorController = _liftBaseTransform != null ? _liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>() : null;
 
         }
         if (elevatorController == null)
@@ -1875,10 +1880,10 @@ private void CheckForceBellow(Vector3i _blockPos)
                         {
                             elevatorController.vehicleStartPos = elevatorController.vehicleEntity.transform.position;
 
-                            // With no car doors, a vehicle riding the car is moved by the trip
-                            // distance plus 3.5 units upward. Example: a 12-unit trip lifts it
-                            // 15.5, whatever the direction.
-                            float distance = Vector3.Distance(elevatorController.endPos, elevatorController.startPos);
+                            // With no car doors, a vehicle riding the car is moved with it by the
+                            // trip's height change plus 3.5 units upward. Example: a 12-unit trip
+                            // lifts it 15.5, and a 12-unit trip down lowers it 8.5.
+                            float distance = elevatorController.endPos.y - elevatorController.startPos.y;
                             elevatorController.vehicleEndPos = new Vector3(elevatorController.vehicleEntity.transform.position.x, elevatorController.vehicleEntity.transform.position.y + distance + 3.5f, elevatorController.vehicleEntity.transform.position.z);
                             elevatorController.vehicleStartTime = Time.time;
                         }

@@ -60,8 +60,8 @@ public class ElevatorCallButton : MonoBehaviour
     }
     Ray ray = _playerCam.ViewportPointToRay(new Vector3(0.5F, 0.5F, 0));
     RaycastHit hit;
-    // When the ray hits nothing, PlayerIsFocusing keeps its value from the last call instead of
-    // being reset.
+    // A ray that hits nothing counts as not looking at the button.
+    PlayerIsFocusing = false;
     if (Physics.Raycast(ray, out hit))
     {
       DebugMsg("Player is looking at " + hit.transform.name);

@@ -126,7 +126,8 @@ public class MultiLevelElevatorController : MonoBehaviour
                     found = true;
                 }
                 rightShaftDoorTransform = BlockMultiLevelElevatorGround.FindTransformNamed(testEntityData,BlockMultiLevelElevatorGround.ShaftDoor2Transform(targetname));
-                if (rightShaftDoorTransform != null || rightShaftDoorTransform != null)
+                // The slide is driven by the left door, so the right door counts only beside it.
+                if (leftShaftDoorTransform != null && rightShaftDoorTransform != null)
                 {
                     found = true;
                 }
@@ -335,8 +336,9 @@ public class MultiLevelElevatorController : MonoBehaviour
                 float vehicleFracJourney = vehicleDistCovered / vehicleJourneyLength;
             }
 
-            // TargetReached compares exact y values, which works because Lerp returns endPos once
-            // the fraction reaches 1. It also rewrites the floor metadata as a side effect.
+            // TargetReached compares the y values within a small tolerance, since the platform's y
+            // read back may differ from endPos by rounding. It also rewrites the floor metadata as a
+            // side effect.
             if (TargetReached(endPos, liftPlatform.position) == true)
             {
                 if (motorSound != null)
@@ -410,12 +412,12 @@ public class MultiLevelElevatorController : MonoBehaviour
 
 
     /// <summary>
-    /// Returns true only on exact y equality. On that frame it also updates the floor metadata, so
-    /// it must be called once per arrival.
+    /// Returns true once the y values are equal within rounding. On that frame it also updates the
+    /// floor metadata, so it must be called once per arrival.
     /// </summary>
     public bool TargetReached(Vector3 targetPos, Vector3 liftPos)   // check that the elevator has reached the targetPos
     {
-        if (targetPos.y == liftPos.y)
+        if (Math.Abs(targetPos.y - liftPos.y) < 0.0001f)
         {
             UpdatePostionData();
 

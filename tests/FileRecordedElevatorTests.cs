@@ -61,6 +61,17 @@ public class FileRecordedElevatorTests
     }
 
     [Fact]
+    public void O2_AConfiguredRoofPathThatTheModelLacksLeavesTheRoofsAlone()
+    {
+        using (var play = new Play())
+        {
+            foreach (Block block in Block.list) block.Properties.Values["RoofObject"] = "ElevatorFloor/NoRoof";
+            Assert.Contains("Chat: Created Floor 2", play.Run(TwoFloors));
+            Assert.True(RoofShown(play, 40));
+        }
+    }
+
+    [Fact]
     public void O3_FloorLevelsGoOnShaftsAndRecordTheNextFloor()
     {
         using (var play = new Play())
@@ -153,6 +164,24 @@ public class FileRecordedElevatorTests
             Assert.True(RoofShown(play, 44));
             play.Run("wait 6.5");
             Assert.Equal(40f, CabY(play));
+        }
+    }
+
+    [Fact]
+    public void O7_ACabAtTheRemovedFloorReturnsWhateverOrderTheFloorsAboveGoIn()
+    {
+        using (var play = new Play())
+        {
+            play.Run(TwoFloors);
+            play.Run(ThreeFloors);
+            play.Run("place ElevatorShaftSmall 10 54 20", "place ElevatorFloor 10 55 20", "place ElevatorShaftSmall 10 59 20", "place ElevatorFloor 10 60 20");
+            play.Run("look 10 45 20 CallBtnPanelBottom", "activate", "wait 3.5");
+            Assert.Equal(45f, CabY(play));
+
+            play.Run("remove 10 45 20", "wait 3.5");
+            Assert.Equal(0, play.Block(10, 60, 20).type);
+            Assert.Equal(40f, CabY(play));
+            Assert.Equal("1", play.Record("ForceFloor/" + GroundHash + "LastFloor.txt"));
         }
     }
 

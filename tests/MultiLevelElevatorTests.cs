@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -11,6 +12,7 @@ public class MultiLevelElevatorTests
     };
 
     static float PlatformY(Play play) { return play.Part(30, 40, 30, "Platform").position.y; }
+    static void SetProperty(string blockName, string property, string value) { Block.list.First(b => b.blockName == blockName).Properties.Values[property] = value; }
     static bool HoldsLift(Play play, int y) { return MultiLevelElevatorController.IsAtThisFloor(play.Block(30, y, 30).meta); }
     static float ShaftDoorX(Play play, int y) { return play.Part(30, y, 30, "ShaftDoor1").localPosition.x; }
     const float ShaftDoorOpen = -0.9f, ShaftDoorShut = -0.5f;
@@ -28,6 +30,21 @@ public class MultiLevelElevatorTests
             string output = play.Run("place MultiLevelElevatorGround 30 50 30");
             Assert.Contains("Tooltip: Only 1 Lobby Is Allowed For Each Elevator Position", output);
             Assert.Contains("Refused", output);
+
+            play.Run("place MultiLevelElevatorGround 50 40 50");
+            Assert.NotNull(play.Component<MultiLevelElevatorController>(50, 40, 50, "PlatformBase"));
+        }
+    }
+
+    [Fact]
+    public void M1_AGroundWhoseModelLacksThePlatformBaseLoadsAndIgnoresCalls()
+    {
+        using (var play = new Play())
+        {
+            SetProperty("MultiLevelElevatorGround", "PlatformBaseTransform", "NoPlatformBase");
+            play.Run(Column);
+            Assert.False(BlockMultiLevelElevatorGround.groundFloors.ContainsKey("30_30_Ground"));
+            Assert.DoesNotContain("Going", play.Run("look 30 40 30 InsideButton", "press Keypad3", "activate", "wait 0.5"));
         }
     }
 
@@ -132,6 +149,19 @@ public class MultiLevelElevatorTests
     }
 
     [Fact]
+    public void M4_AFloorWithOnlyItsSecondShaftDoorTakesTheLift()
+    {
+        using (var play = new Play())
+        {
+            SetProperty("MultiLevelElevatorFloor", "ShaftDoor1Transform", "");
+            play.Run(Column);
+            play.Run("look 30 46 30 CallButton", "activate", "wait 3.5");
+            Assert.Equal(46f, PlatformY(play));
+            Assert.True(HoldsLift(play, 46));
+        }
+    }
+
+    [Fact]
     public void M5_UnpoweredLiftRunsOnlyOnBackUpPowerOnThePlayersOwnClaim()
     {
         using (var play = new Play())
@@ -170,6 +200,22 @@ public class MultiLevelElevatorTests
 
             play.Run("remove 30 34 30");
             Assert.Contains("Prompt: Floor 2", play.Run("look 30 46 30 CallButton"));
+        }
+    }
+
+    [Fact]
+    public void M6_RemovingAFloorTheLiftHeadsForStopsThatShaftsLiftNotAnothers()
+    {
+        using (var play = new Play())
+        {
+            play.Run(Column);
+            play.Run("place MultiLevelElevatorGround 50 40 50", "place MultiLevelElevatorFloor 50 46 50", "power 50 40 50 on", "power 50 46 50 on");
+            play.Run("look 30 46 30 CallButton", "activate", "look 50 46 50 CallButton", "activate", "wait 1.5");
+            Assert.Contains("Tooltip: Going Down", play.Run("remove 30 46 30"));
+            play.Run("wait 3.5");
+            Assert.Equal(40f, PlatformY(play));
+            Assert.True(HoldsLift(play, 40));
+            Assert.Equal(46f, play.Part(50, 40, 50, "Platform").position.y);
         }
     }
 
@@ -221,6 +267,20 @@ public class MultiLevelElevatorTests
             Assert.IsType<EntityDriveable>(controller.vehicleEntity);
             play.Run("leave");
             Assert.False(controller.containsVehicle);
+        }
+    }
+
+    [Fact]
+    public void M9_ADoorlessLiftTakesItsVehicleDownWithIt()
+    {
+        using (var play = new Play())
+        {
+            SetProperty("MultiLevelElevatorGround", "Door1Transform", "");
+            play.Run(Column);
+            play.Run("ride", "stand 30 40 30 PlatformBase");
+            Assert.Contains("Tooltip: Going Down", play.Run("look 30 34 30 CallButton", "activate"));
+            var controller = play.Component<MultiLevelElevatorController>(30, 40, 30, "PlatformBase");
+            Assert.Equal(controller.vehicleStartPos.y - 6f + 3.5f, controller.vehicleEndPos.y);
         }
     }
 }

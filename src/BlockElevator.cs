@@ -755,7 +755,7 @@ public class BlockElevator : BlockDoor
         {
             if (_indexInBlockActivationCommands != 1)
                 return false;
-            _blockValue.meta = (byte)((int)_blockValue.meta & -2);
+            _blockValue.meta = (byte)(_blockValue.meta & -2);
             return this.OnBlockActivated(_world, _clrIdx, _blockPos, _blockValue, _player);
         }
     }

@@ -126,7 +126,7 @@ public class BlockElevatorFloor : BlockDoor {
             }
             else {
                 if (ItemClass.list[block.type] != null) {
-                    blockName = ItemClass.list[(int)block.type].Name;
+                    blockName = ItemClass.list[block.type].Name;
                 }
 
                 if (blockName == NormalShaftBlockName) {
@@ -940,14 +940,14 @@ public class BlockElevatorFloor : BlockDoor {
         else if (_indexInBlockActivationCommands == 0) {
             // Command 0 sets bit 0 of meta and command 1 clears it before the base handles the
             // press.
-            _blockValue.meta |= (byte)1;
+            _blockValue.meta |= 1;
             return this.OnBlockActivated(_world, _clrIdx, _blockPos, _blockValue, _player);
         }
         else if (_indexInBlockActivationCommands != 1) {
             return false;
         }
         else {
-            _blockValue.meta &= (byte)254;
+            _blockValue.meta &= 254;
             return this.OnBlockActivated(_world, _clrIdx, _blockPos, _blockValue, _player);
         }
     }
@@ -1277,7 +1277,7 @@ public class BlockElevatorFloor : BlockDoor {
         blockName = "";
 
         if (ItemClass.list[block.type] != null) {
-            blockName = ItemClass.list[(int)block.type].Name;
+            blockName = ItemClass.list[block.type].Name;
         }
 
         if (blockName == NormalShaftBlockName) {
@@ -1322,8 +1322,8 @@ public class BlockElevatorFloor : BlockDoor {
                 BlockValue ourBlock = world.GetBlock(_blockPos);
                 ourBlockName = "";
 
-                if (ItemClass.list[(int)ourBlock.type] != null) {
-                    ourBlockName = ItemClass.list[(int)ourBlock.type].Name;
+                if (ItemClass.list[ourBlock.type] != null) {
+                    ourBlockName = ItemClass.list[ourBlock.type].Name;
                 }
 
                 if (ourBlockName == SmallShaftBlockName) {
@@ -1342,7 +1342,7 @@ public class BlockElevatorFloor : BlockDoor {
                 blockAboveName = "";
 
                 if (ItemClass.list[BlockAbove.type] != null) {
-                    blockAboveName = ItemClass.list[(int)BlockAbove.type].Name;
+                    blockAboveName = ItemClass.list[BlockAbove.type].Name;
                 }
 
                 DebugMsg("Block above is " + blockAboveName);

@@ -460,7 +460,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
 
         // Edit mode skips the floor limit and trader check. A multiblock is refused if it would
         // reach height 254; 1x3 at y 251 gives 254, so it fails.
-        return _blockPos.y <= 253 && (GameManager.Instance.IsEditMode() || goAhead && !((World)(object)_world).IsWithinTraderArea(_blockPos)) && (!Block.list[_blockValue.type].isMultiBlock || _blockPos.y + Block.list[_blockValue.type].multiBlockPos.dim.y < 254) && (!(!GameManager.Instance.IsEditMode() && !_bOmitCollideCheck) || !this.overlapsWithOtherBlock(_world, _clrIdx, _blockPos, _blockValue));
+        return _blockPos.y <= 253 && (GameManager.Instance.IsEditMode() || goAhead && !((World)_world).IsWithinTraderArea(_blockPos)) && (!Block.list[_blockValue.type].isMultiBlock || _blockPos.y + Block.list[_blockValue.type].multiBlockPos.dim.y < 254) && (!(!GameManager.Instance.IsEditMode() && !_bOmitCollideCheck) || !this.overlapsWithOtherBlock(_world, _clrIdx, _blockPos, _blockValue));
     }
 
     //taken from block class
@@ -477,7 +477,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
         // placement.
         for (int index = this.multiBlockPos.Length - 1; index >= 0; --index)
         {
-            int type = _world.GetBlock(_clrIdx, _blockPos + this.multiBlockPos.Get(index, _blockValue.type, (int)rotation)).type;
+            int type = _world.GetBlock(_clrIdx, _blockPos + this.multiBlockPos.Get(index, _blockValue.type, rotation)).type;
             if (type != 0 && !Block.list[type].blockMaterial.IsGroundCover && !Block.list[type].blockMaterial.IsLiquid)
                 return true;
         }

@@ -205,7 +205,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             BlockEntityData _ebcd = _world.ChunkClusters[0].GetBlockEntity(_blockPos);
             if (_ebcd != null && _ebcd.bHasTransform)
             {
-                if (!(bool)_ebcd.transform.gameObject.GetComponent<BlockMultiLevelElevatorHelper>())
+                if (!_ebcd.transform.gameObject.GetComponent<BlockMultiLevelElevatorHelper>())
                 {
                     _ebcd.transform.gameObject.AddComponent<BlockMultiLevelElevatorHelper>();
                 }
@@ -616,7 +616,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         Transform[] _componentsInChildren = collider.transform.GetComponentsInChildren<Transform>();
         foreach (Transform _transform in _componentsInChildren)
         {
-            if ((bool)_transform.GetComponent<Camera>())
+            if (_transform.GetComponent<Camera>())
             {
                 _cameraTransform = _transform;
             }
@@ -814,7 +814,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             Transform _liftBaseTransform = FindTransformNamed(_ebcd, PlatformBaseTransform(this));
             if (_liftBaseTransform != null && _liftBaseTransform != null)
             {
-                if (elevatorController == null && !(bool)_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
+                if (elevatorController == null && !_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
                 {
                     _liftBaseTransform.gameObject.AddComponent<MultiLevelElevatorController>();
                 }
@@ -1230,7 +1230,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             Transform _liftBaseTransform = FindTransformNamed(_ebcd, PlatformBaseTransform(this));
             if (_liftBaseTransform != null && _liftBaseTransform != null)
             {
-                if (!(bool)_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
+                if (!_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
                 {
                     _liftBaseTransform.gameObject.AddComponent<MultiLevelElevatorController>();
                     // Only when the controller is first created does the car get snapped down to a
@@ -1434,7 +1434,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         // Bit 2 of meta is the "car is at this floor" flag read by
         // MultiLevelElevatorController.IsAtThisFloor. A new ground block starts with the car at
         // its level. The change is sent with SetBlockRPC so every client sees it.
-        _blockValue.meta = (byte)((int)_blockValue.meta | 2);
+        _blockValue.meta = (byte)(_blockValue.meta | 2);
         world.SetBlockRPC(_blockPos, _blockValue);
     }
 
@@ -1572,7 +1572,7 @@ private void CheckForceBellow(Vector3i _blockPos)
                         {
                             // Masking with -3 clears only bit 2, the at-this-floor flag, and keeps
                             // the other meta bits. Example: meta 7 becomes 5.
-                            _blockValue.meta = (byte)((int)_blockValue.meta & -3);
+                            _blockValue.meta = (byte)(_blockValue.meta & -3);
                             _world.SetBlockRPC(vector3IFloor, _blockValue);
 
                             Block _floorBlock = Block.list[_blockValue.type];
@@ -1706,7 +1706,7 @@ private void CheckForceBellow(Vector3i _blockPos)
         // liquid do not count as overlap.
         for (int index = this.multiBlockPos.Length - 1; index >= 0; --index)
         {
-            int type = _world.GetBlock(_clrIdx, _blockPos + this.multiBlockPos.Get(index, _blockValue.type, (int)rotation)).type;
+            int type = _world.GetBlock(_clrIdx, _blockPos + this.multiBlockPos.Get(index, _blockValue.type, rotation)).type;
             if (type != 0 && !Block.list[type].blockMaterial.IsGroundCover && !Block.list[type].blockMaterial.IsLiquid)
                 return true;
         }
@@ -1760,7 +1760,7 @@ private void CheckForceBellow(Vector3i _blockPos)
             Transform _liftBaseTransform = FindTransformNamed(_ebcd, PlatformBaseTransform(this));
             if (_liftBaseTransform != null && _liftBaseTransform != null)
             {
-                if (elevatorController == null && !(bool)_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
+                if (elevatorController == null && !_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
                 {
                     _liftBaseTransform.gameObject.AddComponent<MultiLevelElevatorController>();
                 }

@@ -475,7 +475,7 @@ public class ElevatorController : MonoBehaviour
       towards = blockElevator.towards;
 
       journeyLength = Vector3.Distance(this.pos, this.towards);
-      moveTime = DateTime.Now.AddSeconds((double)blockElevator.doorCloseTime);
+      moveTime = DateTime.Now.AddSeconds(blockElevator.doorCloseTime);
       // startTime and moveTime both include doorCloseTime, so travel begins once the doors have
       // had time to close.
       startTime = Time.time + blockElevator.doorCloseTime;

@@ -16,7 +16,7 @@ class ItemClassWatch : ItemClass
             int hours = GameUtils.WorldTimeToHours(GameManager.Instance.World.GetWorldTime());
             int minutes = GameUtils.WorldTimeToMinutes(GameManager.Instance.World.GetWorldTime());
             // The arguments are placed by index. Example: day 3 at 7:05 gives "07:05 on day 3".
-            string str = string.Format("The current time is: {1:00}:{2:00} on day {0}.", (object)days, (object)hours, (object)minutes);
+            string str = string.Format("The current time is: {1:00}:{2:00} on day {0}.", days, hours, minutes);
             EntityPlayerLocal player = _data.holdingEntity as EntityPlayerLocal;
             this.DisplayToolTipText(player, str);
         }
@@ -26,7 +26,7 @@ class ItemClassWatch : ItemClass
             int days = GameUtils.WorldTimeToDays(GameManager.Instance.World.GetWorldTime());
             int hours = GameUtils.WorldTimeToHours(GameManager.Instance.World.GetWorldTime());
             int minutes = GameUtils.WorldTimeToMinutes(GameManager.Instance.World.GetWorldTime());
-            string str = string.Format("The current time is: {1:00}:{2:00} on day {0}.", (object)days, (object)hours, (object)minutes);
+            string str = string.Format("The current time is: {1:00}:{2:00} on day {0}.", days, hours, minutes);
             EntityPlayerLocal player = _data.holdingEntity as EntityPlayerLocal;
             this.DisplayToolTipText(player, str);
         }

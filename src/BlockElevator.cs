@@ -381,7 +381,7 @@ public class BlockElevator : BlockDoor
                     DebugMsg("_ebcd.transform was null, path must be wrong");
                     if (Properties.Values.ContainsKey("DoorAnimator"))
                     {
-                        doorAnimatorPath = Properties.Values["DoorAnimator"].Replace("DefaultDoorAnimator", "DefaultDoorAnimator");
+                        doorAnimatorPath = Properties.Values["DoorAnimator"];
                     }
                     else
                         doorAnimatorPath = "Elevator/Doors";
@@ -1099,25 +1099,25 @@ public class BlockElevator : BlockDoor
     {
         if (Properties.Values.ContainsKey("BottomFloorName"))
         {
-            BottomFloorBlockName = Properties.Values["BottomFloorName"].Replace("DefaultBottomFloorBlockName", "DefaultBottomFloorBlockName");
+            BottomFloorBlockName = Properties.Values["BottomFloorName"];
         }
         else
             BottomFloorBlockName = "ElevatorBottomFloor";
         if (Properties.Values.ContainsKey("NormalFloorName"))
         {
-            NormalFloorBlockName = Properties.Values["NormalFloorName"].Replace("DefaultNormalFloorBlockName", "DefaultNormalFloorBlockName");
+            NormalFloorBlockName = Properties.Values["NormalFloorName"];
         }
         else
             NormalFloorBlockName = "ElevatorFloor";
         if (Properties.Values.ContainsKey("NormalShaftName"))
         {
-            NormalShaftBlockName = Properties.Values["NormalShaftName"].Replace("DefaultNormalShaftBlockName", "DefaultNormalShaftBlockName");
+            NormalShaftBlockName = Properties.Values["NormalShaftName"];
         }
         else
             NormalShaftBlockName = "ElevatorShaft";
         if (Properties.Values.ContainsKey("SmallShaftName"))
         {
-            SmallShaftBlockName = Properties.Values["SmallShaftName"].Replace("DefaultSmallShaftBlockName", "DefaultSmallShaftBlockName");
+            SmallShaftBlockName = Properties.Values["SmallShaftName"];
         }
         else
             SmallShaftBlockName = "ElevatorShaftSmall";
@@ -1338,7 +1338,7 @@ public class BlockElevator : BlockDoor
         string test = "DefaultCallButtonString";
         if (Properties.Values.ContainsKey("CallButtonObject"))
         {
-            test = Properties.Values["CallButtonObject"].Replace("DefaultCallButtonString", "DefaultCallButtonString");
+            test = Properties.Values["CallButtonObject"];
         }
         else test = "CallBtnPanel";
         if (_ebcd == null)
@@ -1397,7 +1397,7 @@ public class BlockElevator : BlockDoor
             string test = "DefaultRoofObjectString";
             if (Properties.Values.ContainsKey("RoofObject"))
             {
-                test = Properties.Values["RoofObject"].Replace("DefaultRoofObjectString", "DefaultRoofObjectString");
+                test = Properties.Values["RoofObject"];
             }
             else
                 test = "ElevatorFloor/ShaftRoof";
@@ -1490,7 +1490,7 @@ public class BlockElevator : BlockDoor
         string output = "DefaultCallButtonNameString";
         if (Properties.Values.ContainsKey("RaycastTarget"))
         {
-            output = Properties.Values["RaycastTarget"].Replace("DefaultCallButtonNameString", "DefaultCallButtonNameString");
+            output = Properties.Values["RaycastTarget"];
         }
         else output = "CallBtnPanelBottom";
         return output;
@@ -1521,56 +1521,56 @@ public class BlockElevator : BlockDoor
         if (Properties.Values.ContainsKey("DoorAnimator"))
         {
             // These paths are static and shared across all elevator blocks.
-            doorAnimatorPath = Properties.Values["DoorAnimator"].Replace("DefaultDoorAnimator", "DefaultDoorAnimator");
+            doorAnimatorPath = Properties.Values["DoorAnimator"];
         }
         else
             doorAnimatorPath = "Elevator/Doors";
 
         if (Properties.Values.ContainsKey("OutsideUpArrow"))
         {
-            outsideUpArrowPath = Properties.Values["OutsideUpArrow"].Replace("DefaultOutsideUpArrow", "DefaultOutsideUpArrow");
+            outsideUpArrowPath = Properties.Values["OutsideUpArrow"];
         }
         else
             outsideUpArrowPath = "Full_LED_PanelOutsideBottom/LEDPrefabs/ArrowUp";
 
         if (Properties.Values.ContainsKey("OutsideDownArrow"))
         {
-            outsideDownArrowPath = Properties.Values["OutsideDownArrow"].Replace("DefaultOutsideDownArrow", "DefaultOutsideDownArrow");
+            outsideDownArrowPath = Properties.Values["OutsideDownArrow"];
         }
         else
             outsideDownArrowPath = "Full_LED_PanelOutsideBottom/LEDPrefabs/ArrowDown";
 
         if (Properties.Values.ContainsKey("InsideUpArrow"))
         {
-            insideUpArrowPath = Properties.Values["InsideUpArrow"].Replace("DefaultInsideUpArrow", "DefaultInsideUpArrow");
+            insideUpArrowPath = Properties.Values["InsideUpArrow"];
         }
         else
             insideUpArrowPath = "Elevator/Full_LED_PanelInside/LEDPrefabs/ArrowUp";
 
         if (Properties.Values.ContainsKey("InsideDownArrow"))
         {
-            insideDownArrowPath = Properties.Values["InsideDownArrow"].Replace("DefaultInsideDownArrow", "DefaultInsideDownArrow");
+            insideDownArrowPath = Properties.Values["InsideDownArrow"];
         }
         else
             insideDownArrowPath = "Elevator/Full_LED_PanelInside/LEDPrefabs/ArrowDown";
 
         if (Properties.Values.ContainsKey("ButtonSound"))
         {
-            buttonSoundPath = Properties.Values["ButtonSound"].Replace("DefaultButtonSound", "DefaultButtonSound");
+            buttonSoundPath = Properties.Values["ButtonSound"];
         }
         else
             buttonSoundPath = "CallBtnPanel/ButtonClick";
 
         if (Properties.Values.ContainsKey("ElevatorObject"))
         {
-            elevatorObject = Properties.Values["ElevatorObject"].Replace("DefaultElevatorObject", "DefaultElevatorObject");
+            elevatorObject = Properties.Values["ElevatorObject"];
         }
         else
             elevatorObject = "Elevator";
 
         if (Properties.Values.ContainsKey("MotorSound"))
         {
-            motorSoundObject = Properties.Values["MotorSound"].Replace("DefaultMotorSoundObject", "DefaultMotorSoundObject");
+            motorSoundObject = Properties.Values["MotorSound"];
         }
         else
             motorSoundObject = "Elevator/Crane/Winch/MotorSound";
@@ -1578,7 +1578,7 @@ public class BlockElevator : BlockDoor
 
         if (Properties.Values.ContainsKey("ShaftDoorsAnimator"))
         {
-            shaftDoorsPath = Properties.Values["ShaftDoorsAnimator"].Replace("DefaultShaftDoors", "DefaultShaftDoors");
+            shaftDoorsPath = Properties.Values["ShaftDoorsAnimator"];
         }
         else
             shaftDoorsPath = "ElevatorFloor/ShaftDoors";

@@ -177,7 +177,7 @@ public class BlockElevatorFloor : BlockDoor {
 
     public void GetAllowedDisallowedBlockNames() {
         if (Properties.Values.ContainsKey("BottomFloorName")) {
-            BottomFloorBlockName = Properties.Values["BottomFloorName"].Replace("DefaultBottomFloorBlockName", "DefaultBottomFloorBlockName");
+            BottomFloorBlockName = Properties.Values["BottomFloorName"];
         }
 
         else {
@@ -185,7 +185,7 @@ public class BlockElevatorFloor : BlockDoor {
         }
 
         if (Properties.Values.ContainsKey("NormalFloorName")) {
-            NormalFloorBlockName = Properties.Values["NormalFloorName"].Replace("DefaultNormalFloorBlockName", "DefaultNormalFloorBlockName");
+            NormalFloorBlockName = Properties.Values["NormalFloorName"];
         }
 
         else {
@@ -193,7 +193,7 @@ public class BlockElevatorFloor : BlockDoor {
         }
 
         if (Properties.Values.ContainsKey("NormalShaftName")) {
-            NormalShaftBlockName = Properties.Values["NormalShaftName"].Replace("DefaultNormalShaftBlockName", "DefaultNormalShaftBlockName");
+            NormalShaftBlockName = Properties.Values["NormalShaftName"];
         }
 
         else {
@@ -201,7 +201,7 @@ public class BlockElevatorFloor : BlockDoor {
         }
 
         if (Properties.Values.ContainsKey("SmallShaftName")) {
-            SmallShaftBlockName = Properties.Values["SmallShaftName"].Replace("DefaultSmallShaftBlockName", "DefaultSmallShaftBlockName");
+            SmallShaftBlockName = Properties.Values["SmallShaftName"];
         }
 
         else {
@@ -1079,7 +1079,7 @@ public class BlockElevatorFloor : BlockDoor {
     public string GetElevatorPath() {
 
         if (Properties.Values.ContainsKey("ElevatorObject")) {
-            elevatorObjectPath = Properties.Values["ElevatorObject"].Replace("DefaultelevatorObject", "DefaultelevatorObject");
+            elevatorObjectPath = Properties.Values["ElevatorObject"];
             return elevatorObjectPath;
         }
 
@@ -1166,7 +1166,7 @@ public class BlockElevatorFloor : BlockDoor {
         DebugMsg("Start GetScript");
         string buttonObject = "DefaultCallButtonString";
         if (Properties.Values.ContainsKey("CallButtonObject")) {
-            buttonObject = Properties.Values["CallButtonObject"].Replace("DefaultCallButtonString", "DefaultCallButtonString");
+            buttonObject = Properties.Values["CallButtonObject"];
         }
         else {
             buttonObject = "CallBtnPanel";
@@ -1231,7 +1231,7 @@ public class BlockElevatorFloor : BlockDoor {
         else if (roof_ebcd.bHasTransform) {
             string roofOBJString = "DefaultRoofObjectString";
             if (Properties.Values.ContainsKey("RoofObject")) {
-                roofOBJString = Properties.Values["RoofObject"].Replace("DefaultRoofObjectString", "DefaultRoofObjectString");
+                roofOBJString = Properties.Values["RoofObject"];
             }
             else {
                 roofOBJString = "ElevatorFloor/ShaftRoof";
@@ -1369,7 +1369,7 @@ public class BlockElevatorFloor : BlockDoor {
     public string GetRaycastTargetName() {
         string raycastTarget = "DefaultCallButtonNameString";
         if (Properties.Values.ContainsKey("RaycastTarget")) {
-            raycastTarget = Properties.Values["RaycastTarget"].Replace("DefaultCallButtonNameString", "DefaultCallButtonNameString");
+            raycastTarget = Properties.Values["RaycastTarget"];
         }
         else {
             raycastTarget = "CallBtnPanelBottom";

@@ -180,25 +180,25 @@ public class BlockElevatorShaft : Block
   {
     if (Properties.Values.ContainsKey("BottomFloorName"))
     {
-      BottomFloorBlockName = Properties.Values["BottomFloorName"].Replace("DefaultBottomFloorBlockName", "DefaultBottomFloorBlockName");
+      BottomFloorBlockName = Properties.Values["BottomFloorName"];
     }
     else BottomFloorBlockName = "ElevatorBottomFloor";
 
     if (Properties.Values.ContainsKey("NormalFloorName"))
     {
-      NormalFloorBlockName = Properties.Values["NormalFloorName"].Replace("DefaultNormalFloorBlockName", "DefaultNormalFloorBlockName");
+      NormalFloorBlockName = Properties.Values["NormalFloorName"];
     }
     else NormalFloorBlockName = "ElevatorFloor";
 
     if (Properties.Values.ContainsKey("NormalShaftName"))
     {
-      NormalShaftBlockName = Properties.Values["NormalShaftName"].Replace("DefaultNormalShaftBlockName", "DefaultNormalShaftBlockName");
+      NormalShaftBlockName = Properties.Values["NormalShaftName"];
     }
     else NormalShaftBlockName = "ElevatorShaft";
 
     if (Properties.Values.ContainsKey("SmallShaftName"))
     {
-      SmallShaftBlockName = Properties.Values["SmallShaftName"].Replace("DefaultSmallShaftBlockName", "DefaultSmallShaftBlockName");
+      SmallShaftBlockName = Properties.Values["SmallShaftName"];
     }
     else SmallShaftBlockName = "ElevatorShaftSmall";
   }
@@ -226,7 +226,7 @@ public class BlockElevatorShaft : Block
         string roofObjectString = "DefaultRoofObjectString";
         if (Properties.Values.ContainsKey("RoofObject"))
         {
-          roofObjectString = Properties.Values["RoofObject"].Replace("DefaultRoofObjectString", "DefaultRoofObjectString");
+          roofObjectString = Properties.Values["RoofObject"];
         }
         else
           roofObjectString = "ElevatorFloor/ShaftRoof";

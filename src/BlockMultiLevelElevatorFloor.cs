@@ -163,7 +163,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
         if (!string.IsNullOrEmpty(BlockMultiLevelElevatorGround.ShaftDoor1Transform(this)))
         {
             leftShaftDoorTransform = BlockMultiLevelElevatorGround.FindTransformNamed(_ebcd, BlockMultiLevelElevatorGround.ShaftDoor1Transform(this));
-            if (leftShaftDoorTransform != null && leftShaftDoorTransform != null)
+            if (leftShaftDoorTransform != null)
             {
                 leftShaftStartPos = leftShaftDoorTransform.localPosition;
                 leftShaftEndPos = leftShaftDoorTransform.localPosition + BlockMultiLevelElevatorGround.GetShaftDoorOffSet(this, 1);
@@ -181,7 +181,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
         if (!string.IsNullOrEmpty(BlockMultiLevelElevatorGround.ShaftDoor2Transform(this)))
         {
             rightShaftDoorTransform = BlockMultiLevelElevatorGround.FindTransformNamed(_ebcd, BlockMultiLevelElevatorGround.ShaftDoor2Transform(this));
-            if (rightShaftDoorTransform != null && rightShaftDoorTransform != null)
+            if (rightShaftDoorTransform != null)
             {
                 rightShaftStartPos = rightShaftDoorTransform.localPosition;
                 rightShaftEndPos = rightShaftDoorTransform.localPosition + BlockMultiLevelElevatorGround.GetShaftDoorOffSet(this, 2);
@@ -247,7 +247,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
         BlockEntityData __ebcd = _world.ChunkClusters[_cIdx].GetBlockEntity(groundBlockPos);
 
         Transform __groundFloorTransform = __ebcd != null ? __ebcd.transform : null;
-        if (__groundFloorTransform != null && __groundFloorTransform != null)
+        if (__groundFloorTransform != null)
         {
             DebugMsg("Found groundFloorTransform on reload");
             Transform elevatorControllerTransform = FindTransform(__groundFloorTransform, BlockMultiLevelElevatorGround.PlatformBaseTransform(groundFloorBlock));
@@ -263,7 +263,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
                 {
                     DebugMsg("elevator position needs forcing on reload");
                     Transform liftPlatformTransform = FindTransform(__groundFloorTransform, BlockMultiLevelElevatorGround.TransformToMove(groundFloorBlock));
-                    if (liftPlatformTransform != null && liftPlatformTransform != null)
+                    if (liftPlatformTransform != null)
                     {
                         DebugMsg("Forcing elevator position to up on reload");
                         liftPlatformTransform.position = new Vector3(liftPlatformTransform.position.x, _ebcd.transform.position.y, liftPlatformTransform.position.z);
@@ -382,10 +382,10 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
                     {
                         Transform _groundFloorTransform = _ebcd.transform;
 
-                        if (_groundFloorTransform != null && _groundFloorTransform != null)
+                        if (_groundFloorTransform != null)
                         {
                             Transform _liftPlatformTransform = FindTransform(_groundFloorTransform, BlockMultiLevelElevatorGround.TransformToMove(groundFloorBlock));
-                            if (_liftPlatformTransform != null && _liftPlatformTransform != null)
+                            if (_liftPlatformTransform != null)
                             {
                                 DebugMsg("Forcing elevator position to ground");
                                 // Clears bit 2 on the removed floor before re-sending the lift to

@@ -89,7 +89,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         // Each arrow is optional. A missing transform or Animator is skipped, and the others are
         // still driven.
         Transform upArrow = FindTransformNamed(_ebcd, UpArrowTransformOutside(_block));
-        if (upArrow != null && upArrow != null)
+        if (upArrow != null)
         {
             animator = upArrow.gameObject.GetComponent<Animator>();
             if (animator != null)
@@ -101,7 +101,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         
         Animator animator2;
         Transform downArrow = FindTransformNamed(_ebcd, DownArrowTransformOutside(_block));
-        if (downArrow != null && downArrow != null)
+        if (downArrow != null)
         {
             animator2 = downArrow.gameObject.GetComponent<Animator>();
             if (animator2 != null)
@@ -113,7 +113,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
 
         Animator animator3;
         Transform upArrowInside = FindTransformNamed(_ebcd, UpArrowTransformInside(_block));
-        if (upArrowInside != null && upArrowInside != null)
+        if (upArrowInside != null)
         {
             animator3 = upArrowInside.gameObject.GetComponent<Animator>();
             if (animator3 != null)
@@ -125,7 +125,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         
         Animator animator4;
         Transform downArrowInside = FindTransformNamed(_ebcd, DownArrowTransformInside(_block));
-        if (downArrowInside != null && downArrowInside != null)
+        if (downArrowInside != null)
         {
             animator4 = downArrowInside.gameObject.GetComponent<Animator>();
             if (animator4 != null)
@@ -515,7 +515,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
 
             Transform doorSoundTransform = FindTransformNamed(_ebcd, DoorSoundTransform(_floorBlock));
            
-            if (doorSoundTransform != null && doorSoundTransform != null)
+            if (doorSoundTransform != null)
             {
                 AudioSource _audioSource = doorSoundTransform.gameObject.GetComponent<AudioSource>();
                 if (_audioSource != null)
@@ -551,7 +551,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             Block _floorBlock = Block.list[_blockValue.type];
 
             Transform bellSoundTransform = FindTransformNamed(_ebcd, BellSoundTransform(_floorBlock));
-            if (bellSoundTransform != null && bellSoundTransform != null)
+            if (bellSoundTransform != null)
             {
                 AudioSource _audioSource = bellSoundTransform.gameObject.GetComponent<AudioSource>();
                 if (_audioSource != null)
@@ -578,7 +578,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             Block _floorBlock = Block.list[_blockValue.type];
 
             Transform buttonClickTransform = FindTransformNamed(_ebcd, ButtonClickSoundTransform(_floorBlock));
-            if (buttonClickTransform != null && buttonClickTransform != null)
+            if (buttonClickTransform != null)
             {
                 AudioSource _audioSource = buttonClickTransform.gameObject.GetComponent<AudioSource>();
                 if (_audioSource != null)
@@ -812,7 +812,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         if (_ebcd != null && _ebcd.bHasTransform)
         {
             Transform _liftBaseTransform = FindTransformNamed(_ebcd, PlatformBaseTransform(this));
-            if (_liftBaseTransform != null && _liftBaseTransform != null)
+            if (_liftBaseTransform != null)
             {
                 if (elevatorController == null && !_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
                 {
@@ -844,7 +844,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
                 return true;
             }
             Transform _liftTransform = FindTransformNamed(_ebcd, TransformToMove(this));
-            if (_liftTransform != null && _liftTransform != null && elevatorController != null)
+            if (_liftTransform != null && elevatorController != null)
             {
                 DebugMsg("OnBlockActivated: liftPlatform found"); 
                 
@@ -1075,7 +1075,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
     public void StartMotorSound(BlockEntityData _ebcd)
     {
         Transform motorSoundTransform = FindTransformNamed(_ebcd, MotorSoundTransform(this));
-        if (motorSoundTransform == null || motorSoundTransform == null)
+        if (motorSoundTransform == null)
         {
             return;
         }
@@ -1161,7 +1161,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         if (!string.IsNullOrEmpty(ShaftDoor1Transform(this)))
         {           
             Transform leftShaftDoor = FindTransformNamed(_ebcd, ShaftDoor1Transform(this));
-            if (leftShaftDoor != null && leftShaftDoor != null)
+            if (leftShaftDoor != null)
             {
                 leftShaftStartPos = leftShaftDoor.localPosition;
                 leftShaftEndPos = leftShaftDoor.localPosition + GetShaftDoorOffSet(this, 1);
@@ -1179,7 +1179,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         if (!string.IsNullOrEmpty(ShaftDoor2Transform(this)))
         {            
             Transform rightShaftDoor = FindTransformNamed(_ebcd, ShaftDoor2Transform(this));
-            if (rightShaftDoor != null && rightShaftDoor != null)
+            if (rightShaftDoor != null)
             {
                 rightShaftStartPos = rightShaftDoor.localPosition;
                 rightShaftEndPos = rightShaftDoor.localPosition + GetShaftDoorOffSet(this, 2);
@@ -1228,7 +1228,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         if (_ebcd != null && _ebcd.bHasTransform)
         {
             Transform _liftBaseTransform = FindTransformNamed(_ebcd, PlatformBaseTransform(this));
-            if (_liftBaseTransform != null && _liftBaseTransform != null)
+            if (_liftBaseTransform != null)
             {
                 if (!_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
                 {
@@ -1377,7 +1377,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         {
             if (elevatorController != null)
             {
-                if (elevatorController.liftPlatform != null && elevatorController.liftPlatform != null)
+                if (elevatorController.liftPlatform != null)
                 {
                     BlockEntityData _ebcd = _world.ChunkClusters[_clrIdx].GetBlockEntity(_blockPos);
                     if (_ebcd != null && _ebcd.bHasTransform)
@@ -1468,7 +1468,7 @@ private void CheckForceBellow(Vector3i _blockPos)
             {
                 DebugMsg("got ebcd (ground)");
                 Transform _liftPlatform = FindTransformNamed(_ebcd, TransformToMove(this));
-                if (_liftPlatform != null && _liftPlatform != null)
+                if (_liftPlatform != null)
                 {
                     DebugMsg("got liftPlatform (ground)");
                     if (_liftPlatform.position.y == _ebcd.transform.position.y)
@@ -1587,7 +1587,7 @@ private void CheckForceBellow(Vector3i _blockPos)
                                         if (!string.IsNullOrEmpty(ShaftDoor1Transform(_floorBlock)))
                                         {
                                             Transform shaftDoor = FindTransformNamed(_ebcd, ShaftDoor1Transform(_floorBlock));
-                                            if (shaftDoor != null && shaftDoor != null)
+                                            if (shaftDoor != null)
                                             {
                                                 shaftDoor.localPosition = _floorbBlock.leftShaftEndPos;
                                             }
@@ -1595,7 +1595,7 @@ private void CheckForceBellow(Vector3i _blockPos)
                                         if (!string.IsNullOrEmpty(ShaftDoor2Transform(_floorBlock)))
                                         {
                                             Transform shaftDoor = FindTransformNamed(_ebcd, ShaftDoor2Transform(_floorBlock));
-                                            if (shaftDoor != null && shaftDoor != null)
+                                            if (shaftDoor != null)
                                             {
                                                 shaftDoor.localPosition = _floorbBlock.rightShaftEndPos;
                                             }
@@ -1758,7 +1758,7 @@ private void CheckForceBellow(Vector3i _blockPos)
         if (_ebcd != null && _ebcd.bHasTransform)
         {
             Transform _liftBaseTransform = FindTransformNamed(_ebcd, PlatformBaseTransform(this));
-            if (_liftBaseTransform != null && _liftBaseTransform != null)
+            if (_liftBaseTransform != null)
             {
                 if (elevatorController == null && !_liftBaseTransform.gameObject.GetComponent<MultiLevelElevatorController>())
                 {
@@ -1783,7 +1783,7 @@ private void CheckForceBellow(Vector3i _blockPos)
                 return true;
             }
             Transform _liftTransform = FindTransformNamed(_ebcd, TransformToMove(this));
-            if (_liftTransform != null && _liftTransform != null && elevatorController != null)
+            if (_liftTransform != null && elevatorController != null)
             {
                 elevatorController.liftPlatform = _liftTransform;
                 elevatorController.blockMultiLevelElevatorGround = this;

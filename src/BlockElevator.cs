@@ -476,8 +476,6 @@ public class BlockElevator : BlockDoor
         DebugMsg("_ebcd.transform.position: " + _ebcd.transform.position);
         Vector3 groundVector3 = _ebcd.transform.position;
         DebugMsg("groundVector3: " + groundVector3);
-        // Ground_blockPos is then overwritten from the rounded block entity position.
-        controllerScript.Ground_blockPos.RoundToInt(groundVector3);
         DebugMsg("groundVector3 (rounded): " + groundVector3);
         controllerScript.Ground_blockPos = Vector3i.FromVector3Rounded(groundVector3);
         DebugMsg("controllerScript.Ground_blockPos: " + controllerScript.Ground_blockPos);
@@ -961,8 +959,6 @@ public class BlockElevator : BlockDoor
 
         if (Directory.Exists(path))
         {
-            var theDirectory1 = new DirectoryInfo(path);
-
             string theFileRest = path;
             // Only 2.txt is checked. Example: removing a ground block at y 40 damages a floor 2
             // recorded at y 44.
@@ -1198,8 +1194,8 @@ public class BlockElevator : BlockDoor
         // arrows. Files are taken in name order, so 1.txt (the ground) comes first on every system.
         foreach (var file in theDirectory2.GetFiles().OrderBy(f => f.Name, StringComparer.Ordinal))
         {
-            count = ++count;
-            fileCount = ++fileCount;
+            count++;
+            fileCount++;
 
             DebugMsg("count set: " + count);
 

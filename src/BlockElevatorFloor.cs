@@ -854,7 +854,7 @@ public class BlockElevatorFloor : BlockDoor {
             }
             finally {
                 if (reader != null)
-                    ((IDisposable)reader).Dispose();
+                    reader.Dispose();
             }
             return finalNumber;
         }

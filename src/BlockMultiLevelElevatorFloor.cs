@@ -332,7 +332,6 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
                 string collumKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
                 if (BlockMultiLevelElevatorGround.floors.ContainsKey(collumKey))
                 {
-                    List<Vector3i> posList = new List<Vector3i>();
                     List<Vector3i> tmpList = new List<Vector3i>();
 
                     if (BlockMultiLevelElevatorGround.floors.TryGetValue(collumKey, out tmpList))

@@ -153,8 +153,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             {
                 foreach (var arrow in upArrows.ToList())
                 {
-                    var _arrow = arrow;
-                    _arrow.SetBool("arrowOn", true);
+                    arrow.SetBool("arrowOn", true);
                 }
             }
 
@@ -162,8 +161,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             {
                 foreach (var arrow in downArrows.ToList())
                 {
-                    var _arrow = arrow;
-                    _arrow.SetBool("arrowOn", false);
+                    arrow.SetBool("arrowOn", false);
                 }
             }
         }
@@ -173,8 +171,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             {
                 foreach (var arrow in downArrows.ToList())
                 {
-                    var _arrow = arrow;
-                    _arrow.SetBool("arrowOn", true);
+                    arrow.SetBool("arrowOn", true);
                 }
             }
 
@@ -182,8 +179,7 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             {
                 foreach (var arrow in upArrows.ToList())
                 {
-                    var _arrow = arrow;
-                    _arrow.SetBool("arrowOn", false);
+                    arrow.SetBool("arrowOn", false);
                 }
             }
         }
@@ -604,14 +600,12 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         GameObject _entityGameObject = _entityTransform.gameObject;
         if (_entityGameObject == null) DebugMsg("entityGameObject null");
         Collider collider = _entityGameObject.GetComponent<Collider>();
-        Collider _collider = collider;
-        GameObject go = collider.gameObject;
 
         Camera _camera = collider.transform.GetComponentInChildren<Camera>();
 
 
 
-        if (_camera == null || _collider == null) return "Use Lift";        
+        if (_camera == null || collider == null) return "Use Lift";        
         Transform _cameraTransform = _entityTransform;
         Transform[] _componentsInChildren = collider.transform.GetComponentsInChildren<Transform>();
         foreach (Transform _transform in _componentsInChildren)

@@ -427,8 +427,6 @@ public class ElevatorController : MonoBehaviour
     Ground_ebcd = _ebcd;
     Vector3 blockToMatch = Ground_ebcd.transform.position;
 
-    // Ground_blockPos is overwritten on the next line, so only that assignment counts.
-    Ground_blockPos.RoundToInt(blockToMatch);
     Ground_blockPos = Vector3i.FromVector3Rounded(blockToMatch);
     DebugMsg("Ground_blockPos: " + Ground_blockPos);
     // A new call is refused while a trip runs, unless a removed floor forces the cab to move.

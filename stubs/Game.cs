@@ -27,7 +27,6 @@ public struct Vector3i
         return new Vector3i((int)Math.Round(v.x), (int)Math.Round(v.y), (int)Math.Round(v.z));
     }
 
-    public void RoundToInt(Vector3 v) { this = FromVector3Rounded(v); }
 
     public Vector3 ToVector3() { return new Vector3(x, y, z); }
 

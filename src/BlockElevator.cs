@@ -374,9 +374,9 @@ public class BlockElevator : BlockDoor
                 GameObject doorsObj = null;
                 // First tries the cached path; if missing, re-reads DoorAnimator from XML, falling
                 // back to "Elevator/Doors".
-                Transform potato = _ebcd.transform.Find(doorAnimatorPath);
+                Transform doorsTransform = _ebcd.transform.Find(doorAnimatorPath);
                 
-                if (potato == null)
+                if (doorsTransform == null)
                 {
                     DebugMsg("_ebcd.transform was null, path must be wrong");
                     if (Properties.Values.ContainsKey("DoorAnimator"))
@@ -385,14 +385,14 @@ public class BlockElevator : BlockDoor
                     }
                     else
                         doorAnimatorPath = "Elevator/Doors";
-                    potato = _ebcd.transform.Find(doorAnimatorPath);
-                    if (potato == null)
+                    doorsTransform = _ebcd.transform.Find(doorAnimatorPath);
+                    if (doorsTransform == null)
                     {
                         DebugMsg("doorAnimatorPath was refreshed from xml but transform is still null");
                         DebugMsg("doorAnimatorPath: " + doorAnimatorPath);
                     }
                 }
-                if (potato != null)
+                if (doorsTransform != null)
                 {
                     if (_ebcd.transform.Find(doorAnimatorPath).gameObject)
                     {
@@ -659,11 +659,11 @@ public class BlockElevator : BlockDoor
             ScriptOBJ.AddComponent<ElevatorController>().enabled = false;
         }
 
-        ElevatorController controllerScript1 = ScriptOBJ.GetComponent<ElevatorController>();
-        if (controllerScript1 != null)
+        ElevatorController elevatorController = ScriptOBJ.GetComponent<ElevatorController>();
+        if (elevatorController != null)
         {
-            controllerScript1.enabled = false;
-            return controllerScript1;
+            elevatorController.enabled = false;
+            return elevatorController;
         }
         DebugMsg("ERROR: script was null (BlockElevator)");
         return null;
@@ -687,7 +687,7 @@ public class BlockElevator : BlockDoor
         DebugMsg("ClrIdx = " + _clrIdx);
         // The block below is read up front; if it has the MultiBlock tag, the activation is
         // repeated one block down.
-        BlockValue _blockValue1 = _world.GetBlock(_blockPos.x, _blockPos.y - 1, _blockPos.z);
+        BlockValue _blockValueBelow = _world.GetBlock(_blockPos.x, _blockPos.y - 1, _blockPos.z);
         BlockEntityData _ebcd = _world.ChunkClusters[_clrIdx].GetBlockEntity(_blockPos);
         if (_ebcd == null)
         {
@@ -726,8 +726,8 @@ public class BlockElevator : BlockDoor
         GameObject buttonSoundGameObject;
 
         // The sound object is looked up in chunk cluster 0, not _clrIdx.
-        BlockEntityData _ebcd1 = _world.ChunkClusters[0].GetBlockEntity(_blockPos);
-        buttonSoundGameObject = _ebcd1.transform.Find(buttonSoundPath).gameObject;
+        BlockEntityData buttonSound_ebcd = _world.ChunkClusters[0].GetBlockEntity(_blockPos);
+        buttonSoundGameObject = buttonSound_ebcd.transform.Find(buttonSoundPath).gameObject;
         buttonSound = buttonSoundGameObject.GetComponent<AudioSource>();
         buttonSound.Play();
         }
@@ -737,10 +737,10 @@ public class BlockElevator : BlockDoor
         GetCallFloorNumber(_blockPos);
         controllerScript.floorNumber = callFloorNumber;
 
-        if (Block.list[_blockValue1.type].HasTag(BlockTags.MultiBlock))
+        if (Block.list[_blockValueBelow.type].HasTag(BlockTags.MultiBlock))
         {
             _blockPos = new Vector3i(_blockPos.x, _blockPos.y - 1, _blockPos.z);
-            return OnBlockActivated(_indexInBlockActivationCommands, _world, _clrIdx, _blockPos, _blockValue1, _player);
+            return OnBlockActivated(_indexInBlockActivationCommands, _world, _clrIdx, _blockPos, _blockValueBelow, _player);
         }
         // Command 0 sets bit 0 of meta and command 1 clears it; -2 is all bits but bit 0. Any
         // other index does nothing.
@@ -889,67 +889,68 @@ public class BlockElevator : BlockDoor
 
         int hash = _blockPos.GetHashCode();
 
-        string path1 = GameUtils.GetSaveGameDir() + "/Elevators/" + "CallFloorNumber/";
-        string fileToBeDeleted1 = path1 + hash + ".txt";
-        File.Delete(fileToBeDeleted1);
+        string callFloorNumberPath = GameUtils.GetSaveGameDir() + "/Elevators/" + "CallFloorNumber/";
+        string callFloorNumberFile = callFloorNumberPath + hash + ".txt";
+        File.Delete(callFloorNumberFile);
 
         // Directory.GetFiles throws if this folder is already gone.
-        int callFileAmount = Directory.GetFiles(path1).Length;
+        int callFileAmount = Directory.GetFiles(callFloorNumberPath).Length;
         if (callFileAmount == 0)
         {
-            Directory.Delete(path1);
+            Directory.Delete(callFloorNumberPath);
         }
 
-        string path2 = GameUtils.GetSaveGameDir() + "/Elevators/" + "CleanUp/";
-        string fileToBeDeleted2 = path2 + hash + ".txt";
-        File.Delete(fileToBeDeleted2);
-        int cleanUpFileAmount = Directory.GetFiles(path2).Length;
+        string cleanUpPath = GameUtils.GetSaveGameDir() + "/Elevators/" + "CleanUp/";
+        string cleanUpFile = cleanUpPath + hash + ".txt";
+        File.Delete(cleanUpFile);
+        int cleanUpFileAmount = Directory.GetFiles(cleanUpPath).Length;
         if (cleanUpFileAmount == 0)
         {
-            Directory.Delete(path2);
+            Directory.Delete(cleanUpPath);
         }
 
         // The two missing-record checks only log; the delete below checks existence again itself.
-        string path3 = GameUtils.GetSaveGameDir() + "/Elevators/" + "ForceFloor/";
-        if (!Directory.Exists(path3))
+        string forceFloorPath = GameUtils.GetSaveGameDir() + "/Elevators/" + "ForceFloor/";
+        if (!Directory.Exists(forceFloorPath))
         {
             DebugMsg("No ForceFloor directory found. File cleanup completed");
         }
-        string fileToBeDeleted3 = path3 + hash + "LastFloor.txt";
-        if (!File.Exists(fileToBeDeleted3))
+        string lastFloorFile = forceFloorPath + hash + "LastFloor.txt";
+        if (!File.Exists(lastFloorFile))
         {
             DebugMsg("No ForceFloor file found. File cleanup completed");
         }
-        if (File.Exists(fileToBeDeleted3))
+        if (File.Exists(lastFloorFile))
         {
-            File.Delete(fileToBeDeleted3);
+            File.Delete(lastFloorFile);
         }
 
         int forceFileAmount = 0;
-        if (Directory.Exists(path3))
+        if (Directory.Exists(forceFloorPath))
         {
-            forceFileAmount = Directory.GetFiles(path3).Length;
+            forceFileAmount = Directory.GetFiles(forceFloorPath).Length;
         }
 
         if (forceFileAmount == 0)
         {
-            if (Directory.Exists(path3))
+            if (Directory.Exists(forceFloorPath))
             {
-                Directory.Delete(path3);
+                Directory.Delete(forceFloorPath);
             }
         }
 
-        // Same folder as path3. It is removed only when it holds neither files nor subfolders.
-        string path4 = GameUtils.GetSaveGameDir() + "/Elevators/" + "ForceFloor/";
+        // Same folder as forceFloorPath. It is removed only when it holds neither files nor
+        // subfolders.
+        string forceFloorFolder = GameUtils.GetSaveGameDir() + "/Elevators/" + "ForceFloor/";
         int folderAmount = 0;
         int fileAmount = 0;
-        if (Directory.Exists(path4))
+        if (Directory.Exists(forceFloorFolder))
         {
-            folderAmount = Directory.GetDirectories(path4).Length;
-            fileAmount = Directory.GetFiles(path4).Length;
+            folderAmount = Directory.GetDirectories(forceFloorFolder).Length;
+            fileAmount = Directory.GetFiles(forceFloorFolder).Length;
             if (folderAmount == 0 && fileAmount == 0)
             {
-                Directory.Delete(path4);
+                Directory.Delete(forceFloorFolder);
             }
         }
 
@@ -959,26 +960,26 @@ public class BlockElevator : BlockDoor
 
         if (Directory.Exists(path))
         {
-            string theFileRest = path;
+            string secondFloorPath = path;
             // Only 2.txt is checked. Example: removing a ground block at y 40 damages a floor 2
             // recorded at y 44.
-            theFileRest += 2 + ".txt";
-            DebugMsg("Full path to file is " + theFileRest);
-            if (!File.Exists(theFileRest))
+            secondFloorPath += 2 + ".txt";
+            DebugMsg("Full path to file is " + secondFloorPath);
+            if (!File.Exists(secondFloorPath))
             {
                 return;
             }
-            string theFile = GetLine(theFileRest, 1);
-            var groundFloorVector3i = Vector3i.Parse(theFile);
-            if (groundFloorVector3i.y >= _blockPos.y)
+            string secondFloorLine = GetLine(secondFloorPath, 1);
+            var secondFloorVector3i = Vector3i.Parse(secondFloorLine);
+            if (secondFloorVector3i.y >= _blockPos.y)
             {
-                if (File.Exists(theFileRest))
+                if (File.Exists(secondFloorPath))
                 {
-                    DebugMsg("Floor at location " + theFile + " needs to be removed");
+                    DebugMsg("Floor at location " + secondFloorLine + " needs to be removed");
                 }
 
                 WorldBase _world = GameManager.Instance.World;
-                BlockValue _blockValue = _world.GetBlock(groundFloorVector3i);
+                BlockValue _blockValue = _world.GetBlock(secondFloorVector3i);
 
                 int _clrIdx = _chunk.ClrIdx;
                 string output = GameManager.Instance.World.GetLocalPlayer().ToString();
@@ -991,7 +992,7 @@ public class BlockElevator : BlockDoor
                 DebugMsg("_damagePoints = " + _damagePoints);
                 bool _bUseHarvestTool = false;
 
-                DamageBlock(_world, _clrIdx, groundFloorVector3i, _blockValue, _damagePoints, _entityIdThatDamaged, _bUseHarvestTool);
+                DamageBlock(_world, _clrIdx, secondFloorVector3i, _blockValue, _damagePoints, _entityIdThatDamaged, _bUseHarvestTool);
             }
         }
         DebugMsg("File cleanup completed");
@@ -1056,29 +1057,29 @@ public class BlockElevator : BlockDoor
         _blockPosBelow.y = _blockPos.y - 1;
         BlockValue _blockValueBelowToCheck = _world.GetBlock(_blockPosBelow);
         Type blockTypeBelow = Block.list[_blockValueBelowToCheck.type].GetType();
-        string test = "";
+        string blockBelowName = "";
         // Names are reloaded from XML on each call before comparing.
         GetAllowedDisallowedBlockNames();
         if (ItemClass.list[_blockValueBelowToCheck.type] != null)
         {
-            test = ItemClass.list[_blockValueBelowToCheck.type].Name;
+            blockBelowName = ItemClass.list[_blockValueBelowToCheck.type].Name;
         }
-        if (test == BottomFloorBlockName)
+        if (blockBelowName == BottomFloorBlockName)
         {
             ToolTipTextOnClick("You can only place 1 ground floor per elevator, place a floor level instead.");
             return false;
         }
-        if (test == NormalFloorBlockName)
+        if (blockBelowName == NormalFloorBlockName)
         {
             ToolTipTextOnClick("You can only place 1 ground floor per elevator, place a floor level instead.");
             return false;
         }
-        if (test == NormalShaftBlockName)
+        if (blockBelowName == NormalShaftBlockName)
         {
             ToolTipTextOnClick("You can only place 1 ground floor per elevator, place a floor level instead.");
             return false;
         }
-        if (test == SmallShaftBlockName)
+        if (blockBelowName == SmallShaftBlockName)
         {
             ToolTipTextOnClick("You can only place 1 ground floor per elevator, place a floor level instead.");
             return false;
@@ -1189,10 +1190,10 @@ public class BlockElevator : BlockDoor
         }
         else DebugMsg("Directory found, turning on arrows");
 
-        var theDirectory2 = new DirectoryInfo(path);
+        var directory = new DirectoryInfo(path);
         // count is 1 only for the first file listed, and only that floor also drives the inside
         // arrows. Files are taken in name order, so 1.txt (the ground) comes first on every system.
-        foreach (var file in theDirectory2.GetFiles().OrderBy(f => f.Name, StringComparer.Ordinal))
+        foreach (var file in directory.GetFiles().OrderBy(f => f.Name, StringComparer.Ordinal))
         {
             count++;
             fileCount++;
@@ -1210,9 +1211,9 @@ public class BlockElevator : BlockDoor
                     DebugMsg("File not found, cant turn on arrows (Floor " + count);
                     return;
                 }
-                string theFile = GetLine(filePath, 1);
+                string floorLine = GetLine(filePath, 1);
 
-                Vector3i floorVectors = Vector3i.Parse(theFile);
+                Vector3i floorVectors = Vector3i.Parse(floorLine);
                 // A floor parsed as (0,0,0) stops the loop, like any other missing part.
                 if (floorVectors == default(Vector3i))
                 {
@@ -1221,8 +1222,8 @@ public class BlockElevator : BlockDoor
                 }
                 // Looks up chunk cluster 0. Any floor with no loaded block entity stops the
                 // remaining floors from updating.
-                BlockEntityData _ebcd1 = GameManager.Instance.World.ChunkClusters[0].GetBlockEntity(floorVectors);
-                if (_ebcd1 == null)
+                BlockEntityData floor_ebcd = GameManager.Instance.World.ChunkClusters[0].GetBlockEntity(floorVectors);
+                if (floor_ebcd == null)
                 {
                     DebugMsg("_ebcd was null, cant turn on arrows (Floor " + count);
                     return;
@@ -1231,14 +1232,14 @@ public class BlockElevator : BlockDoor
                 if (count == 1)
                 {
                 DebugMsg("Pass " + count + " getting inside panel info");
-                GameObject insideUpArrowObj = _ebcd1.transform.Find(insideUpArrowPath).gameObject;
+                GameObject insideUpArrowObj = floor_ebcd.transform.Find(insideUpArrowPath).gameObject;
                 if (insideUpArrowObj == null)
                 {
                     DebugMsg("insideUpArrowObj was null, cant turn on arrows (Floor " + count);
                     return;
                 }
 
-                GameObject insideDownArrowObj = _ebcd1.transform.Find(insideDownArrowPath).gameObject;
+                GameObject insideDownArrowObj = floor_ebcd.transform.Find(insideDownArrowPath).gameObject;
                 if (insideDownArrowObj == null)
                 {
                     DebugMsg("insideDownArrowObj was null, cant turn on arrows (Floor " + count);
@@ -1260,14 +1261,14 @@ public class BlockElevator : BlockDoor
                 }
             }
                 DebugMsg("Pass " + count + " getting outside panel info");
-            GameObject outsideUpArrowObj = _ebcd1.transform.Find(outsideUpArrowPath).gameObject;
+            GameObject outsideUpArrowObj = floor_ebcd.transform.Find(outsideUpArrowPath).gameObject;
             if (outsideUpArrowObj == null)
             {
                 DebugMsg("outsideUpArrowObj was null, cant turn on arrows (Floor " + count);
                 return;
             }
                 
-            GameObject outsideDownArrowObj = _ebcd1.transform.Find(outsideDownArrowPath).gameObject;
+            GameObject outsideDownArrowObj = floor_ebcd.transform.Find(outsideDownArrowPath).gameObject;
             if (outsideDownArrowObj == null)
             {
                 DebugMsg("outsideDownArrowObj was null, cant turn on arrows (Floor " + count);
@@ -1331,12 +1332,12 @@ public class BlockElevator : BlockDoor
     public ElevatorCallButton GetCallButtonScript(BlockEntityData _ebcd)
     {
         DebugMsg("Start GetCallButtonScript");
-        string test = "DefaultCallButtonString";
+        string callButtonObject = "DefaultCallButtonString";
         if (Properties.Values.ContainsKey("CallButtonObject"))
         {
-            test = Properties.Values["CallButtonObject"];
+            callButtonObject = Properties.Values["CallButtonObject"];
         }
-        else test = "CallBtnPanel";
+        else callButtonObject = "CallBtnPanel";
         if (_ebcd == null)
         {
             DebugMsg("ERROR: _ebcd is null, cant get call button script");
@@ -1349,7 +1350,7 @@ public class BlockElevator : BlockDoor
             return null;
         }
         DebugMsg("_ebcd has transform (GetCallButtonScript)");
-        GameObject buttonScriptOBJ = _ebcd.transform.Find(test).gameObject;
+        GameObject buttonScriptOBJ = _ebcd.transform.Find(callButtonObject).gameObject;
         if (buttonScriptOBJ == null)
         {
             DebugMsg("ERROR: Call button ScriptOBJ GameObject NOT FOUND");
@@ -1390,15 +1391,15 @@ public class BlockElevator : BlockDoor
         }
         if (roof_ebcd.bHasTransform)
         {
-            string test = "DefaultRoofObjectString";
+            string roofObjectPath = "DefaultRoofObjectString";
             if (Properties.Values.ContainsKey("RoofObject"))
             {
-                test = Properties.Values["RoofObject"];
+                roofObjectPath = Properties.Values["RoofObject"];
             }
             else
-                test = "ElevatorFloor/ShaftRoof";
+                roofObjectPath = "ElevatorFloor/ShaftRoof";
 
-            Transform roofTransform = roof_ebcd.transform.Find(test);
+            Transform roofTransform = roof_ebcd.transform.Find(roofObjectPath);
             roofObject = roofTransform != null ? roofTransform.gameObject : null;
             if (roofObject == null)
             {

@@ -121,7 +121,7 @@ public class BlockElevator : BlockDoor
         if (controllerScript == null)
         {
             controllerScript = GetScript(_ebcd, blockPos);
-            controllerScript.Cube = ScriptOBJ.transform;
+            controllerScript.elevatorTransform = ScriptOBJ.transform;
             controllerScript.enabled = true;
             controllerScript._ebcd = _ebcd;
             controllerScript.mainObject = _ebcd.transform.gameObject;
@@ -140,7 +140,7 @@ public class BlockElevator : BlockDoor
         if (controllerScript == null)
         {
             controllerScript = GetScript(_ebcd, blockPos);
-            controllerScript.Cube = ScriptOBJ.transform;
+            controllerScript.elevatorTransform = ScriptOBJ.transform;
             controllerScript.enabled = true;
             controllerScript._ebcd = _ebcd;
             controllerScript.mainObject = _ebcd.transform.gameObject;
@@ -228,7 +228,7 @@ public class BlockElevator : BlockDoor
         controllerScript = GetScript(_ebcd, _blockPos);
         // buttonSoundPath is static, so every elevator block shares the last value read.
         controllerScript.buttonSoundPath = buttonSoundPath;
-        controllerScript.Cube = ScriptOBJ.transform;
+        controllerScript.elevatorTransform = ScriptOBJ.transform;
         controllerScript.enabled = true;
         controllerScript._ebcd = _ebcd;
         controllerScript.mainObject = _ebcd.transform.gameObject;
@@ -482,7 +482,7 @@ public class BlockElevator : BlockDoor
 
         // Set last, so the controller sees a fully set up move.
         controllerScript.moveElevator = true;
-        controllerScript.Cube = ScriptOBJ.transform;
+        controllerScript.elevatorTransform = ScriptOBJ.transform;
         DebugMsg("End MoveElevator from BlockElevator");
     }
 

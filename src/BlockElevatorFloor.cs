@@ -70,22 +70,22 @@ public class BlockElevatorFloor : BlockDoor {
     public bool CanLinkToGround(Vector3i _blockPos) {
         int xpos = _blockPos.x;
         int zpos = _blockPos.z;
-        string blockPos = null;
-        blockPos = GameUtils.GetSaveGameDir()+"/Elevators/"+zpos+" "+xpos+"/";
-        if (!Directory.Exists(blockPos)) {
+        string floorPath = null;
+        floorPath = GameUtils.GetSaveGameDir()+"/Elevators/"+zpos+" "+xpos+"/";
+        if (!Directory.Exists(floorPath)) {
             DebugMsg("No ground floor found for this blockPos");
             return false;
         }
-        blockPos = blockPos+"1.txt";
-        if (!File.Exists(blockPos)) {
+        floorPath = floorPath+"1.txt";
+        if (!File.Exists(floorPath)) {
             DebugMsg("No ground floor found for this blockPos");
             return false;
         }
         else {
-            string lineOnFile1 = BlockElevator.GetLine(blockPos,1);
-            Vector3i perhapsGround = Vector3i.Parse(lineOnFile1); 
+            string groundFloorLine = BlockElevator.GetLine(floorPath,1);
+            Vector3i groundFloorPos = Vector3i.Parse(groundFloorLine); 
             // A block at or below the recorded ground floor cannot link to it.
-            if (perhapsGround.y < _blockPos.y) 
+            if (groundFloorPos.y < _blockPos.y) 
             {
                 return true; 
             }
@@ -104,17 +104,17 @@ public class BlockElevatorFloor : BlockDoor {
     /// is enough.
     /// </summary>
     public override bool CanPlaceBlockAt(WorldBase _world, int _clrIdx, Vector3i _blockPos, BlockValue _blockValue, bool _bOmitCollideCheck) {
-        bool flag = base.CanPlaceBlockAt(_world, _clrIdx, _blockPos, _blockValue, false);
-        if (!flag) {
+        bool canPlace = base.CanPlaceBlockAt(_world, _clrIdx, _blockPos, _blockValue, false);
+        if (!canPlace) {
             return false;
         }
         else {
             // Reads ShaftNotRequired every call, because noShaft is an instance field fed from the
             // block's properties.
             CheckShaftRequired();
-            Vector3i _blockPos2 = _blockPos;
-            _blockPos2.y = _blockPos.y - 1;
-            BlockValue block = _world.GetBlock(_blockPos2);
+            Vector3i blockBelowPos = _blockPos;
+            blockBelowPos.y = _blockPos.y - 1;
+            BlockValue block = _world.GetBlock(blockBelowPos);
             Type blockType = Block.list[block.type].GetType();
             // The shaft names are static and refreshed from this block's properties before they
             // are compared.
@@ -296,7 +296,7 @@ public class BlockElevatorFloor : BlockDoor {
     /// </summary>
     public void ForceFloorCallButton(Vector3i _roundedBlockPos, int _clrIdx) {
         WorldBase world = GameManager.Instance.World;
-        int num = 0;
+        int commandIndex = 0;
         EntityAlive entityAlive = GameManager.Instance.World.GetLocalPlayer();
 
         Vector3i _groundPos = GetGroundPos(_roundedBlockPos);
@@ -312,8 +312,8 @@ public class BlockElevatorFloor : BlockDoor {
 
         // Find returns null when the child is missing, and reading gameObject from it throws
         // before the null check below is reached.
-        GameObject tempOBJ = _ebcd.transform.Find(elevatorObject).gameObject;
-        if (tempOBJ == null) {
+        GameObject elevatorOBJ = _ebcd.transform.Find(elevatorObject).gameObject;
+        if (elevatorOBJ == null) {
             DebugMsg("elevatorOBJ NOT found");
         }
         else {
@@ -348,7 +348,7 @@ public class BlockElevatorFloor : BlockDoor {
         elevatorController.floorNumber = forceFloorNumber;
 
         BlockValue tempBlockValue = world.GetBlock(tempVector3i);
-        tempBlockElevator.OnBlockActivated(num, world, _clrIdx, tempVector3i, tempBlockValue, entityAlive);
+        tempBlockElevator.OnBlockActivated(commandIndex, world, _clrIdx, tempVector3i, tempBlockValue, entityAlive);
     }
 
     /// <summary>
@@ -461,10 +461,10 @@ public class BlockElevatorFloor : BlockDoor {
         Vector3i _groundPos = GetGroundPos(_blockPos);
 
         string floorPath = GameUtils.GetSaveGameDir()+"/Elevators/"+zpos+" "+xpos+"/";
-        string floorPath2 = floorPath+floorToRemove+".txt";
+        string floorFile = floorPath+floorToRemove+".txt";
 
-        if (File.Exists(floorPath2)) {
-            File.Delete(floorPath2);
+        if (File.Exists(floorFile)) {
+            File.Delete(floorFile);
         }
         if (!Directory.Exists(floorPath)) {
             DebugMsg("path1 not found");
@@ -509,42 +509,42 @@ public class BlockElevatorFloor : BlockDoor {
 
         GetCallFloorNumber(_blockPos);
 
-        string path = GameUtils.GetSaveGameDir()+"/Elevators/CallFloorNumber/";
-        string path2 = path+hash+ ".txt";
+        string callFloorNumberPath = GameUtils.GetSaveGameDir()+"/Elevators/CallFloorNumber/";
+        string callFloorNumberFile = callFloorNumberPath+hash+ ".txt";
 
-        if (File.Exists(path2)) {
-            File.Delete(path2);
+        if (File.Exists(callFloorNumberFile)) {
+            File.Delete(callFloorNumberFile);
         }
-        if (Directory.Exists(path)) {
+        if (Directory.Exists(callFloorNumberPath)) {
 
-            int fileCount2 = Directory.GetFiles(path).Length;
+            int fileCount2 = Directory.GetFiles(callFloorNumberPath).Length;
             if (fileCount2 == 0) {
-                Directory.Delete(path);
+                Directory.Delete(callFloorNumberPath);
             }
         }
 
-        string floorPath4 = GameUtils.GetSaveGameDir()+"/Elevators/CleanUp/";
-        string floorPath5 = floorPath4+hash+ ".txt";
-        if (File.Exists(floorPath5)) {
-            File.Delete(floorPath5);
+        string cleanUpPath = GameUtils.GetSaveGameDir()+"/Elevators/CleanUp/";
+        string cleanUpFile = cleanUpPath+hash+ ".txt";
+        if (File.Exists(cleanUpFile)) {
+            File.Delete(cleanUpFile);
         }
-        if (Directory.Exists(floorPath4)) {
-            int fileCount2 = Directory.GetFiles(floorPath4).Length;
+        if (Directory.Exists(cleanUpPath)) {
+            int fileCount2 = Directory.GetFiles(cleanUpPath).Length;
             if (fileCount2 == 0) {
-                Directory.Delete(floorPath4);
+                Directory.Delete(cleanUpPath);
             }
         }
 
-        string tempPath = GameUtils.GetSaveGameDir()+"/Elevators/ForceFloor/";
-        if (!Directory.Exists(tempPath)) {
+        string forceFloorPath = GameUtils.GetSaveGameDir()+"/Elevators/ForceFloor/";
+        if (!Directory.Exists(forceFloorPath)) {
             DebugMsg("No ForceFloor directory found.");
         }
 
-        string tempPath2 = tempPath+groundHash+"LastFloor.txt";
+        string lastFloorFile = forceFloorPath+groundHash+"LastFloor.txt";
 
         // When no last-floor file exists one is written with floor 1 so the read below finds a
         // file.
-        if (!File.Exists(tempPath2)) {
+        if (!File.Exists(lastFloorFile)) {
             DebugMsg("No ForceFloor file found.");
 
             //set this first floor number as a new ForceFloor, write to file
@@ -553,20 +553,20 @@ public class BlockElevatorFloor : BlockDoor {
 
             elevatorController.WriteLastFloorRecord(tempGroundPos);
         }
-        tempForcedFloorString = BlockElevator.GetLine(tempPath2, 1);
+        tempForcedFloorString = BlockElevator.GetLine(lastFloorFile, 1);
         int tempForcedFloor;
         bool done = int.TryParse(tempForcedFloorString, out tempForcedFloor);
 
         // The last-floor record is dropped only when the removed floor is the one the elevator was
         // last sent to.
         if (callFloorNumber == elevatorForceFloor) {
-            if (File.Exists(tempPath2)) {
-                File.Delete(tempPath2);
+            if (File.Exists(lastFloorFile)) {
+                File.Delete(lastFloorFile);
             }
-            int fileCount2 = Directory.GetFiles(tempPath).Length;
+            int fileCount2 = Directory.GetFiles(forceFloorPath).Length;
             if (fileCount2 == 0) {
-                if (Directory.Exists(tempPath)) {
-                    Directory.Delete(tempPath);
+                if (Directory.Exists(forceFloorPath)) {
+                    Directory.Delete(forceFloorPath);
                 }
             }
         }
@@ -574,14 +574,14 @@ public class BlockElevatorFloor : BlockDoor {
             DebugMsg("Elevator not reset");
         }
 
-        string tempPath3 = GameUtils.GetSaveGameDir()+"/Elevators/ForceFloor/";
+        string forceFloorFolder = GameUtils.GetSaveGameDir()+"/Elevators/ForceFloor/";
         int directoryCount = 0;
         int fileCount = 0;
-        if (Directory.Exists(tempPath3)) {
-            directoryCount = Directory.GetDirectories(tempPath3).Length;
-            fileCount = Directory.GetFiles(tempPath3).Length;
+        if (Directory.Exists(forceFloorFolder)) {
+            directoryCount = Directory.GetDirectories(forceFloorFolder).Length;
+            fileCount = Directory.GetFiles(forceFloorFolder).Length;
             if (directoryCount == 0 && fileCount == 0) {
-                Directory.Delete(tempPath3);
+                Directory.Delete(forceFloorFolder);
             }
         }
 
@@ -591,14 +591,14 @@ public class BlockElevatorFloor : BlockDoor {
             count = ++msgCount;
             foreach (FileInfo otherFile in directory.GetFiles()) {
                 DebugMsg("Found next floor, deleting....");
-                string path3 = floorPath;
-                path3 += otherFile.Name;
-                DebugMsg("Full path to file is " + path3);
-                if (!File.Exists(path3)) {
+                string otherFloorFile = floorPath;
+                otherFloorFile += otherFile.Name;
+                DebugMsg("Full path to file is " + otherFloorFile);
+                if (!File.Exists(otherFloorFile)) {
                     DebugMsg("Floor file not found, skipping it");
                     continue;
                 }
-                tempblockPos = BlockElevator.GetLine(path3, 1);
+                tempblockPos = BlockElevator.GetLine(otherFloorFile, 1);
                 Vector3i tempVector3i = Vector3i.Parse(tempblockPos);
                 if (tempVector3i == default(Vector3i)) {
                     DebugMsg("otherFloors is default");
@@ -622,8 +622,8 @@ public class BlockElevatorFloor : BlockDoor {
                     DebugMsg("_blockValue.damage = " + tempBlockValue.damage);
                     DebugMsg("this.MaxDamage = " + this.MaxDamage);
                     int damageAmount = this.MaxDamage;
-                    bool method = false;
-                    this.DamageBlock(world, _clrIdx, tempVector3i, tempBlockValue, damageAmount, entityID, method);
+                    bool useHarvestTool = false;
+                    this.DamageBlock(world, _clrIdx, tempVector3i, tempBlockValue, damageAmount, entityID, useHarvestTool);
 
                     int floorForce = elevatorController.ReadLastFloorRecord(tempGroundPos);
                 }
@@ -868,8 +868,7 @@ public class BlockElevatorFloor : BlockDoor {
         DebugMsg("ClrIdx = " + _clrIdx);
 
 
-        // Despite the name this reads the block one below.
-        BlockValue _blockValue_above = _world.GetBlock(_blockPos.x, _blockPos.y-1, _blockPos.z);
+        BlockValue _blockValueBelow = _world.GetBlock(_blockPos.x, _blockPos.y-1, _blockPos.z);
 
 
 
@@ -920,12 +919,12 @@ public class BlockElevatorFloor : BlockDoor {
         }
 
         if (elevatorController.blockElevator.hasButtonClickSound) {
-            AudioSource menuItemClick;
-            GameObject tempOBJ;
+            AudioSource buttonSound;
+            GameObject buttonSoundOBJ;
             BlockEntityData _ebcd = _world.ChunkClusters[0].GetBlockEntity(_blockPos);
-            tempOBJ = _ebcd.transform.Find(elevatorController.buttonSoundPath).gameObject;
-            menuItemClick = tempOBJ.GetComponent<AudioSource>();
-            menuItemClick.Play();
+            buttonSoundOBJ = _ebcd.transform.Find(elevatorController.buttonSoundPath).gameObject;
+            buttonSound = buttonSoundOBJ.GetComponent<AudioSource>();
+            buttonSound.Play();
         }
 
         elevatorController.MoveElevator(ground_ebcd);
@@ -933,9 +932,9 @@ public class BlockElevatorFloor : BlockDoor {
 
         // When the block below is tagged multi-block, activation moves down one block and repeats
         // on it.
-        if (Block.list[_blockValue_above.type].HasTag(global::BlockTags.MultiBlock)) {
+        if (Block.list[_blockValueBelow.type].HasTag(global::BlockTags.MultiBlock)) {
             _blockPos = new Vector3i(_blockPos.x, _blockPos.y - 1, _blockPos.z);
-            return this.OnBlockActivated(_indexInBlockActivationCommands, _world, _clrIdx, _blockPos, _blockValue_above, _player);
+            return this.OnBlockActivated(_indexInBlockActivationCommands, _world, _clrIdx, _blockPos, _blockValueBelow, _player);
         }
         else if (_indexInBlockActivationCommands == 0) {
             // Command 0 sets bit 0 of meta and command 1 clears it before the base handles the
@@ -1027,8 +1026,8 @@ public class BlockElevatorFloor : BlockDoor {
         }
         else {
 
-            string lineOnFile1 = BlockElevator.GetLine(floorPath,1);
-            targetVector3i = Vector3i.Parse(lineOnFile1);
+            string groundFloorLine = BlockElevator.GetLine(floorPath,1);
+            targetVector3i = Vector3i.Parse(groundFloorLine);
             DebugMsg("Target Floor Found(GetGroundPos): " + targetVector3i);
 
             return targetVector3i;
@@ -1269,9 +1268,9 @@ public class BlockElevatorFloor : BlockDoor {
             return;
         }
 
-        Vector3i _blockPos2 = _blockPos;
-        _blockPos2.y = _blockPos.y - 1;
-        BlockValue block = GameManager.Instance.World.GetBlock(_blockPos2);
+        Vector3i blockBelowPos = _blockPos;
+        blockBelowPos.y = _blockPos.y - 1;
+        BlockValue block = GameManager.Instance.World.GetBlock(blockBelowPos);
         Type blockType = Block.list[block.type].GetType();
         GetAllowedDisallowedBlockNames();
         blockName = "";

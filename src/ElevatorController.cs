@@ -25,7 +25,7 @@ public class ElevatorController : MonoBehaviour
 
   public Animator doorAnimator;
 
-  public Transform Cube;
+  public Transform elevatorTransform;
 
   public DateTime moveTime = new DateTime();
 
@@ -261,15 +261,15 @@ public class ElevatorController : MonoBehaviour
           // The cab is held in place until moveTime, the wall-clock match for the door delay.
           if (DateTime.Now >= moveTime)
           {
-            this.Cube.position = Vector3.Lerp(this.pos, this.towards, frac);
+            this.elevatorTransform.position = Vector3.Lerp(this.pos, this.towards, frac);
           }
-          if (this.Cube.position == default(Vector3))
+          if (this.elevatorTransform.position == default(Vector3))
           {
-            DebugMsg("Cube.position is default Vector3");
+            DebugMsg("elevatorTransform.position is default Vector3");
           }
           // Lerp clamps the fraction to 1, so the exact equality is reached at the end of the
           // trip. Unity's Vector3 == also treats near-equal vectors as equal.
-          if (this.Cube.position == this.towards)
+          if (this.elevatorTransform.position == this.towards)
           {
             DebugMsg("Floor Reached");
             if (!blockElevator.forceFloor)
@@ -478,7 +478,7 @@ public class ElevatorController : MonoBehaviour
       // had time to close.
       startTime = Time.time + blockElevator.doorCloseTime;
       this.moveElevator = true;
-      Cube = ScriptOBJ.transform;
+      elevatorTransform = ScriptOBJ.transform;
       DebugMsg("End move elevator to call button vector");
     }
   }

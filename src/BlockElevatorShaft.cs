@@ -73,8 +73,8 @@ public class BlockElevatorShaft : Block
       return false;
     }
     // Line 1 of 1.txt holds the ground floor position, which Vector3i.Parse reads back.
-    string xyposz = BlockElevator.GetLine(FolderPath, 1);
-    Vector3i GroundFloorVector3i = Vector3i.Parse(xyposz);
+    string groundFloorLine = BlockElevator.GetLine(FolderPath, 1);
+    Vector3i GroundFloorVector3i = Vector3i.Parse(groundFloorLine);
     // Placing a shaft at or below the recorded ground floor is refused, so a shaft can only extend
     // a column upward.
     if (GroundFloorVector3i.y >= _blockPos.y)
@@ -380,9 +380,9 @@ public class BlockElevatorShaft : Block
       {
         if (roof_ebcd.bHasTransform)
         {
-          WorldBase worldEBCD = GameManager.Instance.World;
+          WorldBase world = GameManager.Instance.World;
           Vector3i blockAbovePos = _blockPos;
-          BlockValue ourBlock = worldEBCD.GetBlock(_blockPos);
+          BlockValue ourBlock = world.GetBlock(_blockPos);
           ourBlockName = "";
           if (ItemClass.list[ourBlock.type] != null)
           {
@@ -397,7 +397,7 @@ public class BlockElevatorShaft : Block
           else
             blockAbovePos.y = _blockPos.y + 4;
           DebugMsg("_blockPos: " + _blockPos + " blockAbovePos: " + blockAbovePos);
-          BlockValue blockAbove = worldEBCD.GetBlock(blockAbovePos);
+          BlockValue blockAbove = world.GetBlock(blockAbovePos);
           GetAllowedDisallowedBlockNames();
           blockAboveName = "";
           if (ItemClass.list[blockAbove.type] != null)

@@ -15,7 +15,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
     /// Single shared command array handed out for every floor; the game only needs one "take" entry
     /// with the hand icon.
     /// </summary>
-    BlockActivationCommand[] SZ = new BlockActivationCommand[] { new BlockActivationCommand("take", "hand", true) }; 
+    BlockActivationCommand[] activationCommands = new BlockActivationCommand[] { new BlockActivationCommand("take", "hand", true) }; 
 
     /// <summary>
     /// Cached link to the ground block of the shaft, filled by LinkToGround. It is per block class,
@@ -125,7 +125,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
 
     public override BlockActivationCommand[] GetBlockActivationCommands(WorldBase _world, BlockValue _blockValue, int _clrIdx, Vector3i _blockPos, EntityAlive _entityFocusing)
     {
-        return SZ;
+        return activationCommands;
     }
 
     /// <summary>
@@ -244,13 +244,13 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
             return;
         }
 
-        BlockEntityData __ebcd = _world.ChunkClusters[_cIdx].GetBlockEntity(groundBlockPos);
+        BlockEntityData ground_ebcd = _world.ChunkClusters[_cIdx].GetBlockEntity(groundBlockPos);
 
-        Transform __groundFloorTransform = __ebcd != null ? __ebcd.transform : null;
-        if (__groundFloorTransform != null)
+        Transform groundFloorTransform = ground_ebcd != null ? ground_ebcd.transform : null;
+        if (groundFloorTransform != null)
         {
             DebugMsg("Found groundFloorTransform on reload");
-            Transform elevatorControllerTransform = FindTransform(__groundFloorTransform, BlockMultiLevelElevatorGround.PlatformBaseTransform(groundFloorBlock));
+            Transform elevatorControllerTransform = FindTransform(groundFloorTransform, BlockMultiLevelElevatorGround.PlatformBaseTransform(groundFloorBlock));
             MultiLevelElevatorController elevatorController = elevatorControllerTransform != null ? elevatorControllerTransform.gameObject.GetComponent<MultiLevelElevatorController>() : null;
 
             if (elevatorController != null)
@@ -262,7 +262,7 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
                 if (MultiLevelElevatorController.IsAtThisFloor(_blockValue.meta))
                 {
                     DebugMsg("elevator position needs forcing on reload");
-                    Transform liftPlatformTransform = FindTransform(__groundFloorTransform, BlockMultiLevelElevatorGround.TransformToMove(groundFloorBlock));
+                    Transform liftPlatformTransform = FindTransform(groundFloorTransform, BlockMultiLevelElevatorGround.TransformToMove(groundFloorBlock));
                     if (liftPlatformTransform != null)
                     {
                         DebugMsg("Forcing elevator position to up on reload");
@@ -328,22 +328,22 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
 
                 BlockEntityData _thisElevatorEbcd = world.ChunkClusters[_chunk.ClrIdx].GetBlockEntity(_blockPos);
 
-                //Remove from collumn Dictionary
-                string collumKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
-                if (BlockMultiLevelElevatorGround.floors.ContainsKey(collumKey))
+                //Remove from column Dictionary
+                string columnKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
+                if (BlockMultiLevelElevatorGround.floors.ContainsKey(columnKey))
                 {
-                    List<Vector3i> tmpList = new List<Vector3i>();
+                    List<Vector3i> floorsList = new List<Vector3i>();
 
-                    if (BlockMultiLevelElevatorGround.floors.TryGetValue(collumKey, out tmpList))
+                    if (BlockMultiLevelElevatorGround.floors.TryGetValue(columnKey, out floorsList))
                     {
-                        foreach (Vector3i pos in tmpList.ToList())
+                        foreach (Vector3i pos in floorsList.ToList())
                         {
                             Vector3i activePos = pos;
                             // Exact position match, so only this floor's entry leaves the column
                             // list.
                             if (activePos == _blockPos)
                             {
-                                tmpList.Remove(activePos);
+                                floorsList.Remove(activePos);
                             }
                         }
                     }
@@ -364,12 +364,12 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
                         {
                             elevatorController.moveElevator = false;
 
-                            BlockValue activeagingFloorValue = world.GetBlock(elevatorController.startPos3i);
-                            if (!activeagingFloorValue.ischild)
+                            BlockValue startFloorValue = world.GetBlock(elevatorController.startPos3i);
+                            if (!startFloorValue.ischild)
                             {
                                 updateMeta = true;
-                                activeagingFloorValue.meta = (byte)(activeagingFloorValue.meta & ~2);
-                                world.SetBlockRPC(elevatorController.startPos3i, activeagingFloorValue);
+                                startFloorValue.meta = (byte)(startFloorValue.meta & ~2);
+                                world.SetBlockRPC(elevatorController.startPos3i, startFloorValue);
                             }
                         }
                     }
@@ -401,12 +401,12 @@ public class BlockMultiLevelElevatorFloor : BlockPowered
                                 // target.
                                 if (targetFloor != new Vector3i())
                                 {
-                                    BlockEntityData _ebcd2 = world.ChunkClusters[_chunk.ClrIdx].GetBlockEntity(targetFloor);
-                                    if (_ebcd2 != null && _ebcd2.bHasTransform)
+                                    BlockEntityData target_ebcd = world.ChunkClusters[_chunk.ClrIdx].GetBlockEntity(targetFloor);
+                                    if (target_ebcd != null && target_ebcd.bHasTransform)
                                     {
                                         // True marks this as a re-send after removal rather than a
                                         // player call.
-                                        groundFloorBlock.CallButtonActivated(world, _chunk.ClrIdx, groundBlockPos, groundBlockValue, _ebcd2, true);
+                                        groundFloorBlock.CallButtonActivated(world, _chunk.ClrIdx, groundBlockPos, groundBlockValue, target_ebcd, true);
                                     }
                                 }
                             }

@@ -55,11 +55,11 @@ public class BlockMultiLevelElevatorGround : BlockPowered
     {
         // Each shaft is keyed by x and z only, so every block stacked in one column shares one
         // floors list. Example: a block at (10, 40, -3) uses the key "10_-3_floorsList".
-        string _floorBlockPos = _blockPos.x + "_" + _blockPos.z + "_floorsList";     
-        if (floors.ContainsKey(_floorBlockPos))
+        string _floorsListKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";     
+        if (floors.ContainsKey(_floorsListKey))
         {
             List<Vector3i> _floorBlockPositions = new List<Vector3i>();
-            if (floors.TryGetValue(_floorBlockPos, out _floorBlockPositions))
+            if (floors.TryGetValue(_floorsListKey, out _floorBlockPositions))
             {
                 foreach (var vector3iBlockPosition in _floorBlockPositions.ToList())
                 {
@@ -84,54 +84,54 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         List<Animator> downArrows = new List<Animator>();
         List<Animator> allArrows = new List<Animator>();
         
-        Animator animator;
+        Animator upArrowAnimator;
 
         // Each arrow is optional. A missing transform or Animator is skipped, and the others are
         // still driven.
         Transform upArrow = FindTransformNamed(_ebcd, UpArrowTransformOutside(_block));
         if (upArrow != null)
         {
-            animator = upArrow.gameObject.GetComponent<Animator>();
-            if (animator != null)
+            upArrowAnimator = upArrow.gameObject.GetComponent<Animator>();
+            if (upArrowAnimator != null)
             {
-                upArrows.Add(animator);
-                allArrows.Add(animator);
+                upArrows.Add(upArrowAnimator);
+                allArrows.Add(upArrowAnimator);
             }
         }
         
-        Animator animator2;
+        Animator downArrowAnimator;
         Transform downArrow = FindTransformNamed(_ebcd, DownArrowTransformOutside(_block));
         if (downArrow != null)
         {
-            animator2 = downArrow.gameObject.GetComponent<Animator>();
-            if (animator2 != null)
+            downArrowAnimator = downArrow.gameObject.GetComponent<Animator>();
+            if (downArrowAnimator != null)
             {
-                downArrows.Add(animator2);
-                allArrows.Add(animator2);
+                downArrows.Add(downArrowAnimator);
+                allArrows.Add(downArrowAnimator);
             }
         }
 
-        Animator animator3;
+        Animator upArrowInsideAnimator;
         Transform upArrowInside = FindTransformNamed(_ebcd, UpArrowTransformInside(_block));
         if (upArrowInside != null)
         {
-            animator3 = upArrowInside.gameObject.GetComponent<Animator>();
-            if (animator3 != null)
+            upArrowInsideAnimator = upArrowInside.gameObject.GetComponent<Animator>();
+            if (upArrowInsideAnimator != null)
             {
-                upArrows.Add(animator3);
-                allArrows.Add(animator3);
+                upArrows.Add(upArrowInsideAnimator);
+                allArrows.Add(upArrowInsideAnimator);
             }
         }
         
-        Animator animator4;
+        Animator downArrowInsideAnimator;
         Transform downArrowInside = FindTransformNamed(_ebcd, DownArrowTransformInside(_block));
         if (downArrowInside != null)
         {
-            animator4 = downArrowInside.gameObject.GetComponent<Animator>();
-            if (animator4 != null)
+            downArrowInsideAnimator = downArrowInside.gameObject.GetComponent<Animator>();
+            if (downArrowInsideAnimator != null)
             {
-                downArrows.Add(animator4);
-                allArrows.Add(animator4);
+                downArrows.Add(downArrowInsideAnimator);
+                allArrows.Add(downArrowInsideAnimator);
             }
         }
         
@@ -1187,16 +1187,16 @@ public class BlockMultiLevelElevatorGround : BlockPowered
         }
 
         //FLOORS
-        string _floorBlockPos = _blockPos.x + "_" + _blockPos.z + "_floorsList";
+        string _floorsListKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
         
-        if (!floors.ContainsKey(_floorBlockPos))
+        if (!floors.ContainsKey(_floorsListKey))
         {
-            floors.Add(_floorBlockPos, new List<Vector3i>());
+            floors.Add(_floorsListKey, new List<Vector3i>());
         }
-        if (floors.ContainsKey(_floorBlockPos))
+        if (floors.ContainsKey(_floorsListKey))
         {
             List<Vector3i> _vector3iPositions = new List<Vector3i>();
-            if (floors.TryGetValue(_floorBlockPos, out _vector3iPositions))
+            if (floors.TryGetValue(_floorsListKey, out _vector3iPositions))
             {                
                 bool _noMatch = true;
                 // Only one entry per height is kept in each column, so a reload does not add a
@@ -1269,25 +1269,25 @@ public class BlockMultiLevelElevatorGround : BlockPowered
                 }
             }       
 
-            string _floorGroundBlockPos = _blockPos.x + "_" + _blockPos.z + "_Ground";
+            string _groundFloorKey = _blockPos.x + "_" + _blockPos.z + "_Ground";
 
             // One ground block per column. The placement check relies on this key, and
             // OnBlockRemoved deletes it.
-            if (!groundFloors.ContainsKey(_floorGroundBlockPos))
+            if (!groundFloors.ContainsKey(_groundFloorKey))
             {
                 try
                 {
-                    groundFloors.Add(_floorGroundBlockPos, _blockPos);
+                    groundFloors.Add(_groundFloorKey, _blockPos);
                 }
                 catch (ArgumentException)
                 {
-                    DebugMsg("An element with Key " + _floorGroundBlockPos + " already exists.");
+                    DebugMsg("An element with Key " + _groundFloorKey + " already exists.");
                 }
 
                 Vector3i _vector3iPosition = new Vector3i();
-                if (groundFloors.TryGetValue(_floorGroundBlockPos, out _vector3iPosition))
+                if (groundFloors.TryGetValue(_groundFloorKey, out _vector3iPosition))
                 {
-                    DebugMsg("Ground Floor For: " + _floorGroundBlockPos + " Saved Floor Vector3i: " + _vector3iPosition);
+                    DebugMsg("Ground Floor For: " + _groundFloorKey + " Saved Floor Vector3i: " + _vector3iPosition);
                     DebugMsg("Ground pos: " + _blockPos);
                 }
             }
@@ -1295,9 +1295,9 @@ public class BlockMultiLevelElevatorGround : BlockPowered
             {
                 DebugMsg("Key already in Dictionary");
                 Vector3i _vector3iPosition = new Vector3i();
-                if (groundFloors.TryGetValue(_floorGroundBlockPos, out _vector3iPosition))
+                if (groundFloors.TryGetValue(_groundFloorKey, out _vector3iPosition))
                 {
-                    DebugMsg("Key already in Dictionary For: " + _floorGroundBlockPos + "Saved Floor Vector3i: " + _vector3iPosition);
+                    DebugMsg("Key already in Dictionary For: " + _groundFloorKey + "Saved Floor Vector3i: " + _vector3iPosition);
                 }
             }
 
@@ -1394,11 +1394,11 @@ public class BlockMultiLevelElevatorGround : BlockPowered
     /// </summary>
     public static int FloorCount(Vector3i _blockPos)
     {
-        string _floorBlockPos = _blockPos.x + "_" + _blockPos.z + "_floorsList";
-        if (floors.ContainsKey(_floorBlockPos))
+        string _floorsListKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
+        if (floors.ContainsKey(_floorsListKey))
         {
             List<Vector3i> _floorBlockPositions = new List<Vector3i>();
-            if (floors.TryGetValue(_floorBlockPos, out _floorBlockPositions))
+            if (floors.TryGetValue(_floorsListKey, out _floorBlockPositions))
             {
                 return _floorBlockPositions.Count;
             }
@@ -1408,9 +1408,9 @@ public class BlockMultiLevelElevatorGround : BlockPowered
 
     public override BlockActivationCommand[] GetBlockActivationCommands(WorldBase _world, BlockValue _blockValue, int _clrIdx, Vector3i _blockPos, EntityAlive _entityFocusing)
     {
-        return SZ;
+        return activationCommands;
     }
-    private BlockActivationCommand[] SZ = new BlockActivationCommand[]
+    private BlockActivationCommand[] activationCommands = new BlockActivationCommand[]
     {
         new BlockActivationCommand("take", "hand", true)
     };
@@ -1434,13 +1434,13 @@ public class BlockMultiLevelElevatorGround : BlockPowered
 
     public static bool isBlockPoweredUp(Vector3i _blockPos, int _clrIdx)
     {
-        World _world2 = GameManager.Instance.World;
+        World _world = GameManager.Instance.World;
         // This cast throws if the tile entity at this position exists but is not a
         // TileEntityPowered.
-        TileEntityPowered _TileEntityPowered = (TileEntityPowered)_world2.GetTileEntity(_clrIdx, _blockPos);
-        if (_TileEntityPowered != null)
+        TileEntityPowered _tileEntityPowered = (TileEntityPowered)_world.GetTileEntity(_clrIdx, _blockPos);
+        if (_tileEntityPowered != null)
         {
-            if (_TileEntityPowered.IsPowered)
+            if (_tileEntityPowered.IsPowered)
             {
                 DebugMsg("Block Power Is On");
                 return true;
@@ -1467,12 +1467,12 @@ private void CheckForceBellow(Vector3i _blockPos)
                     DebugMsg("got liftPlatform (ground)");
                     if (_liftPlatform.position.y == _ebcd.transform.position.y)
                     {
-                        string _floorBlockPos = _blockPos.x + "_" + _blockPos.z + "_floorsList";
-                        if (floors.ContainsKey(_floorBlockPos))
+                        string _floorsListKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
+                        if (floors.ContainsKey(_floorsListKey))
                         {
                             DebugMsg("floors.ContainsKey true");
                             List<Vector3i> _vector3iPositions = new List<Vector3i>();
-                            if (floors.TryGetValue(_floorBlockPos, out _vector3iPositions))
+                            if (floors.TryGetValue(_floorsListKey, out _vector3iPositions))
                             {
                                 DebugMsg("got list, creating array");
                                 Vector3i[] _vector3iPositionsArray = _vector3iPositions.ToArray();
@@ -1489,11 +1489,11 @@ private void CheckForceBellow(Vector3i _blockPos)
                                         if (MultiLevelElevatorController.IsAtThisFloor(blockValue.meta))
                                         {
                                             DebugMsg("Found Floor To Force Bellow Ground (array)");
-                                            BlockEntityData _ebcd2 = _world.ChunkClusters[0].GetBlockEntity(floorPos);
-                                            if (_ebcd2 != null && _ebcd2.bHasTransform)
+                                            BlockEntityData _floorEbcd = _world.ChunkClusters[0].GetBlockEntity(floorPos);
+                                            if (_floorEbcd != null && _floorEbcd.bHasTransform)
                                             {
                                                 DebugMsg("Forcing position (array)");
-                                                _liftPlatform.position = new Vector3(_liftPlatform.position.x, _ebcd2.transform.position.y, _liftPlatform.position.z);
+                                                _liftPlatform.position = new Vector3(_liftPlatform.position.x, _floorEbcd.transform.position.y, _liftPlatform.position.z);
                                                 return;
                                             }
                                         }
@@ -1517,11 +1517,11 @@ private void CheckForceBellow(Vector3i _blockPos)
         BlockEntityData _ebcd = _world.ChunkClusters[0].GetBlockEntity(_blockPos);
         if (_ebcd != null && _ebcd.bHasTransform)
         {
-            string _floorBlockPos = _blockPos.x + "_" + _blockPos.z + "_floorsList";
-            if (floors.ContainsKey(_floorBlockPos))
+            string _floorsListKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
+            if (floors.ContainsKey(_floorsListKey))
             {
                 List<Vector3i> _vector3iPositions = new List<Vector3i>();
-                if (floors.TryGetValue(_floorBlockPos, out _vector3iPositions))
+                if (floors.TryGetValue(_floorsListKey, out _vector3iPositions))
                 {
                     // The floor number is 1-based. It is 0 when the block has no transform or is
                     // not in its column list.
@@ -1545,11 +1545,11 @@ private void CheckForceBellow(Vector3i _blockPos)
         World _world = GameManager.Instance.World;
 
         //loop thru this floors isAtFloorList positions and set false
-        string _floorBlockPos = _blockPos.x + "_" + _blockPos.z + "_floorsList";
-        if (floors.ContainsKey(_floorBlockPos))
+        string _floorsListKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
+        if (floors.ContainsKey(_floorsListKey))
         {
             List<Vector3i> _vector3iPositions = new List<Vector3i>();
-            if (floors.TryGetValue(_floorBlockPos, out _vector3iPositions))
+            if (floors.TryGetValue(_floorsListKey, out _vector3iPositions))
             {
                 //loop results in list will be ordered with lowest at the first index 0, but lets order it to be sure
                 IOrderedEnumerable<Vector3i> orderedVector3i = _vector3iPositions.OrderBy(v => v.y);
@@ -1572,8 +1572,8 @@ private void CheckForceBellow(Vector3i _blockPos)
                             Block _floorBlock = Block.list[_blockValue.type];
                             if (_floorBlock != null)
                             {
-                                BlockMultiLevelElevatorFloor _floorbBlock = _floorBlock as BlockMultiLevelElevatorFloor;
-                                if (_floorbBlock != null)
+                                BlockMultiLevelElevatorFloor _multiLevelFloorBlock = _floorBlock as BlockMultiLevelElevatorFloor;
+                                if (_multiLevelFloorBlock != null)
                                 {
                                     BlockEntityData _ebcd = _world.ChunkClusters[0].GetBlockEntity(vector3IFloor);
                                     if (_ebcd != null && _ebcd.bHasTransform)
@@ -1583,7 +1583,7 @@ private void CheckForceBellow(Vector3i _blockPos)
                                             Transform shaftDoor = FindTransformNamed(_ebcd, ShaftDoor1Transform(_floorBlock));
                                             if (shaftDoor != null)
                                             {
-                                                shaftDoor.localPosition = _floorbBlock.leftShaftEndPos;
+                                                shaftDoor.localPosition = _multiLevelFloorBlock.leftShaftEndPos;
                                             }
                                         }
                                         if (!string.IsNullOrEmpty(ShaftDoor2Transform(_floorBlock)))
@@ -1591,7 +1591,7 @@ private void CheckForceBellow(Vector3i _blockPos)
                                             Transform shaftDoor = FindTransformNamed(_ebcd, ShaftDoor2Transform(_floorBlock));
                                             if (shaftDoor != null)
                                             {
-                                                shaftDoor.localPosition = _floorbBlock.rightShaftEndPos;
+                                                shaftDoor.localPosition = _multiLevelFloorBlock.rightShaftEndPos;
                                             }
                                         }
                                     }             
@@ -1614,17 +1614,17 @@ private void CheckForceBellow(Vector3i _blockPos)
     {
         Vector3i resultVector3i = new Vector3i();
 
-        string _floorBlockPos = _blockPosX + "_" + _blockPosZ + "_floorsList";
+        string _floorsListKey = _blockPosX + "_" + _blockPosZ + "_floorsList";
         // Asking about an unknown column creates an empty list for it, so FloorCount for that
         // column reads 0 afterwards instead of missing.
-        if (!floors.ContainsKey(_floorBlockPos))
+        if (!floors.ContainsKey(_floorsListKey))
         {
-            floors.Add(_floorBlockPos, new List<Vector3i>());
+            floors.Add(_floorsListKey, new List<Vector3i>());
         }
-        if (floors.ContainsKey(_floorBlockPos))
+        if (floors.ContainsKey(_floorsListKey))
         {
             List<Vector3i> _floorBlockPositions = new List<Vector3i>();
-            if (floors.TryGetValue(_floorBlockPos, out _floorBlockPositions))
+            if (floors.TryGetValue(_floorsListKey, out _floorBlockPositions))
             {
                 // Floor numbers come from height order, not insertion order. Example: y values 30,
                 // 10 and 20 give floors 1, 2 and 3 as 10, 20 and 30.
@@ -1669,7 +1669,7 @@ private void CheckForceBellow(Vector3i _blockPos)
 
     public override bool CanPlaceBlockAt(WorldBase _world, int _clrIdx, Vector3i _blockPos, BlockValue _blockValue, bool _bOmitCollideCheck)
     {
-        string _floorGroundBlockPos = _blockPos.x + "_" + _blockPos.z + "_Ground";
+        string _groundFloorKey = _blockPos.x + "_" + _blockPos.z + "_Ground";
 
         bool _posIsOpen = true;
         if (BlockMultiLevelElevatorFloor.MaxFloorCount(this) != 0 && BlockMultiLevelElevatorFloor.MaxFloorCount(this) <= FloorCount(_blockPos))
@@ -1677,7 +1677,7 @@ private void CheckForceBellow(Vector3i _blockPos)
             _posIsOpen = false;
             ToolTipTextOnClick("Max Floor Count Reached");
         }
-        if (groundFloors.ContainsKey(_floorGroundBlockPos))
+        if (groundFloors.ContainsKey(_groundFloorKey))
         {
             ToolTipTextOnClick("Only 1 " + GroundBlockName() + " Is Allowed For Each Elevator Position");              
         }
@@ -1685,7 +1685,7 @@ private void CheckForceBellow(Vector3i _blockPos)
         // floor cap must not be reached, no ground block may already exist for this x/z column,
         // and the spot must not be in a trader area. Overlap is skipped in edit mode or when the
         // caller omits the collide check.
-        return _blockPos.y <= 253 && ((GameManager.Instance.IsEditMode() || (_posIsOpen == true && !groundFloors.ContainsKey(_floorGroundBlockPos)) && !((World)_world).IsWithinTraderArea(_blockPos)) && (!Block.list[_blockValue.type].isMultiBlock || _blockPos.y + Block.list[_blockValue.type].multiBlockPos.dim.y < 254)) && (GameManager.Instance.IsEditMode() || _bOmitCollideCheck || !this.overlapsWithOtherBlock(_world, _clrIdx, _blockPos, _blockValue));
+        return _blockPos.y <= 253 && ((GameManager.Instance.IsEditMode() || (_posIsOpen == true && !groundFloors.ContainsKey(_groundFloorKey)) && !((World)_world).IsWithinTraderArea(_blockPos)) && (!Block.list[_blockValue.type].isMultiBlock || _blockPos.y + Block.list[_blockValue.type].multiBlockPos.dim.y < 254)) && (GameManager.Instance.IsEditMode() || _bOmitCollideCheck || !this.overlapsWithOtherBlock(_world, _clrIdx, _blockPos, _blockValue));
     }
 
     private bool overlapsWithOtherBlock(WorldBase _world, int _clrIdx, Vector3i _blockPos, BlockValue _blockValue)
@@ -1906,18 +1906,18 @@ private void CheckForceBellow(Vector3i _blockPos)
 
         if (!_blockValue.ischild)
         {
-            string _floorGroundBlockPos = _blockPos.x + "_" + _blockPos.z + "_Ground";
-            if (groundFloors.ContainsKey(_floorGroundBlockPos))
+            string _groundFloorKey = _blockPos.x + "_" + _blockPos.z + "_Ground";
+            if (groundFloors.ContainsKey(_groundFloorKey))
             {
-                groundFloors.Remove(_floorGroundBlockPos);
+                groundFloors.Remove(_groundFloorKey);
             }
             
 
-            string _floorBlockPos = _blockPos.x + "_" + _blockPos.z + "_floorsList";
-            if (floors.ContainsKey(_floorBlockPos))
+            string _floorsListKey = _blockPos.x + "_" + _blockPos.z + "_floorsList";
+            if (floors.ContainsKey(_floorsListKey))
             {
                 List<Vector3i> _vector3iPositions = new List<Vector3i>();
-                if (floors.TryGetValue(_floorBlockPos, out _vector3iPositions))
+                if (floors.TryGetValue(_floorsListKey, out _vector3iPositions))
                 {
                     // The list is iterated through a copy, because Remove on the live list inside
                     // foreach would throw.

@@ -88,44 +88,44 @@ public class MultiLevelElevatorController : MonoBehaviour
         if(_blockPos != default(Vector3i))
         {
             var targetBlock = worldBase.GetBlock(_blockPos);
-            var targetname = Block.list[targetBlock.type];
+            var targetBlockClass = Block.list[targetBlock.type];
             var testGround = Block.list[targetBlock.type].GetType();
             // The exact type is compared, not assignability, so a subclass of either block type
             // does not supply door positions here.
             if(testGround == typeof(BlockMultiLevelElevatorGround))
             {
-                var floorProperties = targetname as BlockMultiLevelElevatorGround;
-                if(floorProperties != null)
+                var groundBlock = targetBlockClass as BlockMultiLevelElevatorGround;
+                if(groundBlock != null)
                 {
-                    leftShaftStartPos = floorProperties.leftShaftStartPos;
-                    leftShaftEndPos = floorProperties.leftShaftEndPos;
-                    rightShaftStartPos = floorProperties.rightShaftStartPos;
-                    rightShaftEndPos = floorProperties.rightShaftEndPos;
+                    leftShaftStartPos = groundBlock.leftShaftStartPos;
+                    leftShaftEndPos = groundBlock.leftShaftEndPos;
+                    rightShaftStartPos = groundBlock.rightShaftStartPos;
+                    rightShaftEndPos = groundBlock.rightShaftEndPos;
                 }
 
             }
             var testFloor = Block.list[targetBlock.type].GetType();
             if(testFloor == typeof(BlockMultiLevelElevatorFloor))
             {
-                var floorProperties = targetname as BlockMultiLevelElevatorFloor;
-                if(floorProperties != null)
+                var floorBlock = targetBlockClass as BlockMultiLevelElevatorFloor;
+                if(floorBlock != null)
                 {
-                    leftShaftStartPos = floorProperties.leftShaftStartPos;
-                    leftShaftEndPos = floorProperties.leftShaftEndPos;
-                    rightShaftStartPos = floorProperties.rightShaftStartPos;
-                    rightShaftEndPos = floorProperties.rightShaftEndPos;
+                    leftShaftStartPos = floorBlock.leftShaftStartPos;
+                    leftShaftEndPos = floorBlock.leftShaftEndPos;
+                    rightShaftStartPos = floorBlock.rightShaftStartPos;
+                    rightShaftEndPos = floorBlock.rightShaftEndPos;
                 }
             }
             // Only chunk cluster 0 is searched for the block entity.
-            BlockEntityData testEntityData = worldBase.ChunkClusters[0].GetBlockEntity(_blockPos);
-            if (testEntityData != null && testEntityData.bHasTransform)
+            BlockEntityData targetEntityData = worldBase.ChunkClusters[0].GetBlockEntity(_blockPos);
+            if (targetEntityData != null && targetEntityData.bHasTransform)
             {
-                leftShaftDoorTransform = BlockMultiLevelElevatorGround.FindTransformNamed(testEntityData, BlockMultiLevelElevatorGround.ShaftDoor1Transform(targetname));
+                leftShaftDoorTransform = BlockMultiLevelElevatorGround.FindTransformNamed(targetEntityData, BlockMultiLevelElevatorGround.ShaftDoor1Transform(targetBlockClass));
                 if (leftShaftDoorTransform != null)
                 {
                     found = true;
                 }
-                rightShaftDoorTransform = BlockMultiLevelElevatorGround.FindTransformNamed(testEntityData,BlockMultiLevelElevatorGround.ShaftDoor2Transform(targetname));
+                rightShaftDoorTransform = BlockMultiLevelElevatorGround.FindTransformNamed(targetEntityData,BlockMultiLevelElevatorGround.ShaftDoor2Transform(targetBlockClass));
                 // The slide is driven by the left door, so the right door counts only beside it.
                 if (leftShaftDoorTransform != null && rightShaftDoorTransform != null)
                 {
@@ -288,10 +288,10 @@ public class MultiLevelElevatorController : MonoBehaviour
             BlockMultiLevelElevatorGround.PlayDoorSound(groundBlockPos, false);
             var targetPos = BlockMultiLevelElevatorGround.TargetVector3i(liftPlatform.position.y, groundBlockPos.x, groundBlockPos.z, true);
             var targetBlock = worldBase.GetBlock(targetPos);
-            var targetname = Block.list[targetBlock.type];
+            var targetBlockClass = Block.list[targetBlock.type];
             // The shaft door slide is started only if that floor block names at least one shaft
             // door transform.
-            if (!string.IsNullOrEmpty(BlockMultiLevelElevatorGround.ShaftDoor1Transform(targetname)) || !string.IsNullOrEmpty(BlockMultiLevelElevatorGround.ShaftDoor2Transform(targetname)))
+            if (!string.IsNullOrEmpty(BlockMultiLevelElevatorGround.ShaftDoor1Transform(targetBlockClass)) || !string.IsNullOrEmpty(BlockMultiLevelElevatorGround.ShaftDoor2Transform(targetBlockClass)))
             {
                 SetShaftDoorTransforms(targetPos, true);
             }
@@ -361,7 +361,7 @@ public class MultiLevelElevatorController : MonoBehaviour
                     {
                         var targetBlock = worldBase.GetBlock(targetPos);
 
-                        var targetname = Block.list[targetBlock.type];
+                        var targetBlockClass = Block.list[targetBlock.type];
 
                     }
                 }
@@ -384,9 +384,9 @@ public class MultiLevelElevatorController : MonoBehaviour
         BlockMultiLevelElevatorGround.DebugMsg($"startPos3i: {startPos3i}");
         BlockMultiLevelElevatorGround.DebugMsg($"targetPos3i: {targetPos3i}");
         var startBlock = worldBase.GetBlock(startPos3i);
-        var startname = Block.list[startBlock.type];
+        var startBlockClass = Block.list[startBlock.type];
         var startType = Block.list[startBlock.type].GetType();
-        BlockMultiLevelElevatorGround.DebugMsg("Start block name: " + startname.GetLocalizedBlockName());
+        BlockMultiLevelElevatorGround.DebugMsg("Start block name: " + startBlockClass.GetLocalizedBlockName());
         BlockMultiLevelElevatorGround.DebugMsg($"start block Type: {startType}");
         if (startType == typeof(BlockMultiLevelElevatorGround) || startType == typeof(BlockMultiLevelElevatorFloor))
         {
@@ -397,9 +397,9 @@ public class MultiLevelElevatorController : MonoBehaviour
         }
 
         var targetBlock = worldBase.GetBlock(targetPos3i);
-        var targetname = Block.list[targetBlock.type];
+        var targetBlockClass = Block.list[targetBlock.type];
         var targetType = Block.list[targetBlock.type].GetType();
-        BlockMultiLevelElevatorGround.DebugMsg("Target block: " + targetname.GetLocalizedBlockName());
+        BlockMultiLevelElevatorGround.DebugMsg("Target block: " + targetBlockClass.GetLocalizedBlockName());
         BlockMultiLevelElevatorGround.DebugMsg($"targetType: {targetType}");
         if (targetType == typeof(BlockMultiLevelElevatorGround) || targetType == typeof(BlockMultiLevelElevatorFloor))
         {
@@ -467,14 +467,14 @@ public class MultiLevelElevatorController : MonoBehaviour
         Entity entity = this.FindEntity(collider.gameObject.transform);
         if (entity != null)
         {
-            Entity entity2 = entity.AttachedToEntity;
-            if (entity2 != null)
+            Entity attachedEntity = entity.AttachedToEntity;
+            if (attachedEntity != null)
             {
-                EntityDriveable entityDriveable = entity2 as EntityDriveable;
+                EntityDriveable entityDriveable = attachedEntity as EntityDriveable;
                 if (entityDriveable != null)
                 {
-                    vehicleEntity = entity2;                     
-                    Rigidbody vehicleRigidBody = entity2.transform.GetComponentInChildren<Rigidbody>();
+                    vehicleEntity = attachedEntity;                     
+                    Rigidbody vehicleRigidBody = attachedEntity.transform.GetComponentInChildren<Rigidbody>();
 
                       vehicleStartPos = new Vector3(vehicleEntity.transform.localPosition.x, startPos.y, vehicleEntity.transform.localPosition.z);
                        vehicleEndPos = new Vector3(vehicleEntity.transform.localPosition.x, endPos.y, vehicleEntity.transform.localPosition.z);
@@ -500,13 +500,13 @@ public class MultiLevelElevatorController : MonoBehaviour
         Entity entity = this.FindEntity(collider.gameObject.transform);
         if (entity != null)
         {
-            Entity entity2 = entity.AttachedToEntity;
-            if (entity2 != null)
+            Entity attachedEntity = entity.AttachedToEntity;
+            if (attachedEntity != null)
             {
-                EntityDriveable entityDriveable = entity2 as EntityDriveable;
+                EntityDriveable entityDriveable = attachedEntity as EntityDriveable;
                 if (entityDriveable != null)
                 {
-                    vehicleEntity = entity2;
+                    vehicleEntity = attachedEntity;
                     if (vehicleEntity != null)
                     {
                         containsVehicle = false;

@@ -467,7 +467,7 @@ public class BlockElevatorFloor : BlockDoor {
             File.Delete(floorFile);
         }
         if (!Directory.Exists(floorPath)) {
-            DebugMsg("path1 not found");
+            DebugMsg("floorPath not found");
         }
         else {
             int floorCount = Directory.GetFiles(floorPath).Length;
@@ -830,23 +830,23 @@ public class BlockElevatorFloor : BlockDoor {
     public int ReadLastFloorRecord(Vector3i _blockPos) {
         int number = 0;
         int finalNumber = 0;
-        string tempPath = GameUtils.GetSaveGameDir()+"/Elevators/ForceFloor/";
+        string path = GameUtils.GetSaveGameDir()+"/Elevators/ForceFloor/";
         int hash = _blockPos.GetHashCode();
 
-        if (!Directory.Exists(tempPath)) {
+        if (!Directory.Exists(path)) {
             DebugMsg("ForceFloor Directory Created");
             return 1;
         }
 
-        tempPath = tempPath+hash+"LastFloor.txt";
-        if (!File.Exists(tempPath)) {
+        path = path+hash+"LastFloor.txt";
+        if (!File.Exists(path)) {
             return 1;
         }
         else {
-            StreamReader reader = new StreamReader(tempPath);
+            StreamReader reader = new StreamReader(path);
 
             try {
-                string numberString = BlockElevator.GetLine(tempPath,1);
+                string numberString = BlockElevator.GetLine(path,1);
                 DebugMsg("numberString read from file = " + numberString);
                 bool done = int.TryParse(numberString, out number);
                 finalNumber = number;

@@ -300,7 +300,7 @@ public class BlockElevatorFloor : BlockDoor {
         EntityAlive entityAlive = GameManager.Instance.World.GetLocalPlayer();
 
         Vector3i _groundPos = GetGroundPos(_roundedBlockPos);
-        Vector3i tempVector3i = new Vector3i();
+        Vector3i targetFloorPos = new Vector3i();
 
         BlockEntityData _ebcd = world.ChunkClusters[_clrIdx].GetBlockEntity(_groundPos);
         if (_ebcd == null) {
@@ -343,12 +343,12 @@ public class BlockElevatorFloor : BlockDoor {
         int forceFloorNumber = elevatorController.ReadLastFloorRecord(_roundedBlockPos);
         GetTargetPos(_groundPos, forceFloorNumber);
 
-        tempVector3i = targetVector3i;
+        targetFloorPos = targetVector3i;
         elevatorController.callButtonVector3i = targetVector3i;
         elevatorController.floorNumber = forceFloorNumber;
 
-        BlockValue tempBlockValue = world.GetBlock(tempVector3i);
-        tempBlockElevator.OnBlockActivated(commandIndex, world, _clrIdx, tempVector3i, tempBlockValue, entityAlive);
+        BlockValue targetFloorBlockValue = world.GetBlock(targetFloorPos);
+        tempBlockElevator.OnBlockActivated(commandIndex, world, _clrIdx, targetFloorPos, targetFloorBlockValue, entityAlive);
     }
 
     /// <summary>
@@ -517,8 +517,8 @@ public class BlockElevatorFloor : BlockDoor {
         }
         if (Directory.Exists(callFloorNumberPath)) {
 
-            int fileCount2 = Directory.GetFiles(callFloorNumberPath).Length;
-            if (fileCount2 == 0) {
+            int filesLeft = Directory.GetFiles(callFloorNumberPath).Length;
+            if (filesLeft == 0) {
                 Directory.Delete(callFloorNumberPath);
             }
         }
@@ -529,8 +529,8 @@ public class BlockElevatorFloor : BlockDoor {
             File.Delete(cleanUpFile);
         }
         if (Directory.Exists(cleanUpPath)) {
-            int fileCount2 = Directory.GetFiles(cleanUpPath).Length;
-            if (fileCount2 == 0) {
+            int filesLeft = Directory.GetFiles(cleanUpPath).Length;
+            if (filesLeft == 0) {
                 Directory.Delete(cleanUpPath);
             }
         }
@@ -563,8 +563,8 @@ public class BlockElevatorFloor : BlockDoor {
             if (File.Exists(lastFloorFile)) {
                 File.Delete(lastFloorFile);
             }
-            int fileCount2 = Directory.GetFiles(forceFloorPath).Length;
-            if (fileCount2 == 0) {
+            int filesLeft = Directory.GetFiles(forceFloorPath).Length;
+            if (filesLeft == 0) {
                 if (Directory.Exists(forceFloorPath)) {
                     Directory.Delete(forceFloorPath);
                 }
@@ -599,8 +599,8 @@ public class BlockElevatorFloor : BlockDoor {
                     continue;
                 }
                 tempblockPos = BlockElevator.GetLine(otherFloorFile, 1);
-                Vector3i tempVector3i = Vector3i.Parse(tempblockPos);
-                if (tempVector3i == default(Vector3i)) {
+                Vector3i otherFloorPos = Vector3i.Parse(tempblockPos);
+                if (otherFloorPos == default(Vector3i)) {
                     DebugMsg("otherFloors is default");
                 }
                 else {
@@ -609,21 +609,21 @@ public class BlockElevatorFloor : BlockDoor {
 
                 // A floor at or above the removed one can no longer link to ground. Damaging it
                 // with MaxDamage removes it, and OnBlockRemoved then runs for it in turn.
-                if (tempVector3i.y >= _blockPos.y) {
+                if (otherFloorPos.y >= _blockPos.y) {
                     DebugMsg("Found a floor above the deleted floor, this floor will be deleted");
                     World world = GameManager.Instance.World;
-                    BlockValue tempBlockValue = world.GetBlock(tempVector3i);
+                    BlockValue otherFloorBlockValue = world.GetBlock(otherFloorPos);
                     int _clrIdx = _chunk.ClrIdx;
                     // The entity id comes from parsing the player's ToString; when that fails the
                     // id stays 0.
                     string toCheck = GameManager.Instance.World.GetLocalPlayer().ToString();
                     int entityID;
                     bool succeed = int.TryParse(toCheck, out entityID);
-                    DebugMsg("_blockValue.damage = " + tempBlockValue.damage);
+                    DebugMsg("_blockValue.damage = " + otherFloorBlockValue.damage);
                     DebugMsg("this.MaxDamage = " + this.MaxDamage);
                     int damageAmount = this.MaxDamage;
                     bool useHarvestTool = false;
-                    this.DamageBlock(world, _clrIdx, tempVector3i, tempBlockValue, damageAmount, entityID, useHarvestTool);
+                    this.DamageBlock(world, _clrIdx, otherFloorPos, otherFloorBlockValue, damageAmount, entityID, useHarvestTool);
 
                     int floorForce = elevatorController.ReadLastFloorRecord(tempGroundPos);
                 }

@@ -27,7 +27,6 @@ public struct Vector3i
         return new Vector3i((int)Math.Round(v.x), (int)Math.Round(v.y), (int)Math.Round(v.z));
     }
 
-
     public Vector3 ToVector3() { return new Vector3(x, y, z); }
 
     public static Vector3i operator +(Vector3i a, Vector3i b) { return new Vector3i(a.x + b.x, a.y + b.y, a.z + b.z); }
